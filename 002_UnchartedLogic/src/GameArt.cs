@@ -295,6 +295,9 @@ public static partial class GameArt
         return outRgba;
     }
 
+    // SKELETON: replaced by the [game files] helper.
+    static void Bc4(byte[] d, int at, byte[] o) => throw new NotImplementedException();
+
     static void Bc1(byte[] d, int at, byte[] o)
     {
         ushort c0 = BitConverter.ToUInt16(d, at), c1 = BitConverter.ToUInt16(d, at + 2);

@@ -556,4 +556,8 @@ public static class Saves
         }
         return bin;
     }
+
+    // SKELETON: replaced by the [game files] helper.
+    public static void CancelRequest(string savedata, int g) => throw new NotImplementedException();
+    public static void DeleteSaveParts(string savedata, string number) => throw new NotImplementedException();
 }

@@ -99,4 +99,7 @@ public static partial class Versions
             throw new IOException("the answer from GitHub stopped partway or failed (" + ex.Message + ")", ex);
         }
     }
+
+    // SKELETON: replaced by the [game files] helper.
+    public static bool HasLinuxAsset(JsonObject release) => throw new NotImplementedException();
 }

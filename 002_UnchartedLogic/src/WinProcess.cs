@@ -21,7 +21,7 @@ public sealed class WinProcess : IDisposable
         string args,
         string cwd,
         IDictionary<string, string> env,
-        string? outputFile)
+        string? outputFile = null)
     {
         // Inheritable, so the pipe, file and NUL handles can reach the child through STARTUPINFO.
         var sa = new SECURITY_ATTRIBUTES

@@ -119,7 +119,7 @@ public sealed class LinuxHost : IHost
 		path = path[(path.IndexOf('/') is var slash and >= 0 ? slash : path.Length)..];
 
 		var found = content.Get(path);
-		if (found is { } item) { contentType = item.contentType; return new MemoryStream(item.bytes); }
+		if (found is { } item) { contentType = item.Mime; return new MemoryStream(item.Bytes); }
 
 		// Anything the content doesn't hold answers empty.
 		contentType = "text/plain";
