@@ -295,8 +295,27 @@ public static partial class GameArt
         return outRgba;
     }
 
-    // SKELETON: replaced by the [game files] helper.
-    static void Bc4(byte[] d, int at, byte[] o) => throw new NotImplementedException();
+    static void Bc4(byte[] d, int at, byte[] o)
+    {
+        int v0 = d[at], v1 = d[at + 1];
+        ulong idx = BitConverter.ToUInt64(d, at) >> 16;
+        var pal = new int[8];
+        for (int i = 0; i < 8; i++)
+        {
+            // v0 > v1 selects six values in sevenths between the two; otherwise four in fifths,
+            // then 0 and 255.
+            pal[i] = i == 0 ? v0 : i == 1 ? v1
+                : v0 > v1 ? ((8 - i) * v0 + (i - 1) * v1) / 7
+                : i < 6 ? ((6 - i) * v0 + (i - 1) * v1) / 5
+                : i == 6 ? 0 : 255;
+        }
+        for (int p = 0; p < 16; p++)
+        {
+            // Three bits per pixel, with pixel 0 in the lowest bits; the value is grey, opaque.
+            o[p * 4] = o[p * 4 + 1] = o[p * 4 + 2] = (byte)pal[(int)(idx >> 3 * p) & 7];
+            o[p * 4 + 3] = 255;
+        }
+    }
 
     static void Bc1(byte[] d, int at, byte[] o)
     {

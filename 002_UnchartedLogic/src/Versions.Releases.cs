@@ -100,6 +100,8 @@ public static partial class Versions
         }
     }
 
-    // SKELETON: replaced by the [game files] helper.
-    public static bool HasLinuxAsset(JsonObject release) => throw new NotImplementedException();
+    /// A release runs on Linux when an asset's name holds "linux", in any case.
+    public static bool HasLinuxAsset(JsonObject release) =>
+        release["assets"] is JsonArray assets &&
+        assets.OfType<JsonObject>().Any(a => Str(a["name"])?.Contains("linux", StringComparison.OrdinalIgnoreCase) == true);
 }
