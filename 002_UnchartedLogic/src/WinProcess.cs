@@ -1,4 +1,5 @@
 using System.ComponentModel;
+using System.Diagnostics;
 using System.Runtime.InteropServices;
 using System.Text;
 using Microsoft.Win32.SafeHandles;
@@ -7,14 +8,17 @@ namespace Uncharted.Logic;
 
 /// <summary>
 /// A child process with a merged stdout/stderr pipe (or an appended output file), explicit environment,
-/// and a job object so the whole process tree can be terminated.
+/// and a job object so the whole process tree can be terminated. Off Windows the same is done through
+/// System.Diagnostics.Process and the shell.
 /// </summary>
 public sealed class WinProcess : IDisposable
 {
     public int Pid { get; private set; }
     public SafeWaitHandle? ProcessHandle { get; private set; }
     public nint Job { get; private set; }
-    public FileStream? Output { get; private set; }
+    public Stream? Output { get; private set; }
+    // The child off Windows, where there are no handles or job.
+    Process? child;
 
     public static WinProcess Start(
         string file,
@@ -23,6 +27,9 @@ public sealed class WinProcess : IDisposable
         IDictionary<string, string> env,
         string? outputFile = null)
     {
+        if (!OperatingSystem.IsWindows())
+            return StartUnix(file, args, cwd, env, outputFile);
+
         // Inheritable, so the pipe, file and NUL handles can reach the child through STARTUPINFO.
         var sa = new SECURITY_ATTRIBUTES
         {
@@ -103,6 +110,28 @@ public sealed class WinProcess : IDisposable
         return p;
     }
 
+    static WinProcess StartUnix(string file, string args, string cwd, IDictionary<string, string> env, string? outputFile)
+    {
+        // The shell splits the command line, joins stderr to stdout (or appends both to the file)
+        // so the lines keep their order, and exec leaves the child the shell's pid.
+        var psi = new ProcessStartInfo("/bin/sh")
+        {
+            WorkingDirectory = cwd,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = outputFile == null,
+        };
+        psi.ArgumentList.Add("-c");
+        psi.ArgumentList.Add($"exec {Quote(file)}{(args.Length > 0 ? " " + args : "")}"
+            + (outputFile == null ? "" : " >>" + Quote(outputFile)) + " 2>&1");
+        psi.Environment.Clear();
+        foreach (var (k, v) in env)
+            psi.Environment[k] = v;
+        var child = Process.Start(psi)!;
+        // Closed at once, so the child sees end of input.
+        child.StandardInput.Close();
+        return new WinProcess { child = child, Pid = child.Id, Output = outputFile == null ? child.StandardOutput.BaseStream : null };
+    }
+
     /// <summary>
     /// An empty argument, or one with a space, tab or quote, is wrapped in quotes with inner quotes
     /// backslash-escaped.
@@ -116,6 +145,11 @@ public sealed class WinProcess : IDisposable
     /// <summary>Wait without a timeout.</summary>
     public int WaitForExit()
     {
+        if (child != null)
+        {
+            child.WaitForExit();
+            return child.ExitCode;
+        }
         WaitForSingleObject(ProcessHandle!.DangerousGetHandle(), 0xFFFFFFFF);
         // Codes above int.MaxValue come out negative: 0xFFFFFFFF becomes -1.
         GetExitCodeProcess(ProcessHandle.DangerousGetHandle(), out var code);
@@ -125,7 +159,9 @@ public sealed class WinProcess : IDisposable
     /// <summary>Kill the whole tree (the job assignment makes this cover descendants).</summary>
     public void Terminate()
     {
-        if (Job != 0)
+        if (child != null)
+            child.Kill(entireProcessTree: true);
+        else if (Job != 0)
             TerminateJobObject(Job, 1);
         else if (ProcessHandle != null)
             TerminateProcess(ProcessHandle.DangerousGetHandle(), 1);
@@ -141,6 +177,7 @@ public sealed class WinProcess : IDisposable
         }
 
         ProcessHandle?.Dispose();
+        child?.Dispose();
         Output?.Dispose();
     }
 
