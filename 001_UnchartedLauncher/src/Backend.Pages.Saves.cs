@@ -89,6 +89,23 @@ public sealed partial class Backend
     On("report", ReportCommand);
     }
 
+    // The zip a player attaches to a problem report, made on the desktop.
+    void ReportCommand(JsonNode m)
+    {
+        JsonObject s;
+        lock (gate) s = (JsonObject)ls.S.DeepClone();
+        try
+        {
+            string zip = Report.Make(paths, s, version, Log.FilePath!, vramMib,
+                Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+            // Named before the folder opens, so a folder that does not open still leaves the
+            // player knowing where the zip is.
+            Toast("The report is on your desktop: " + Path.GetFileName(zip) + ". Attach it to your message.", "gold");
+            OpenFolder(Path.GetDirectoryName(zip)!, zip);
+        }
+        catch (Exception e) { Toast(e.Message, "error"); }
+    }
+
     // Starts the game straight into a save, or into its Undo copy.
     void LoadSave(string g, string kind, int digit, string how)
     {

@@ -129,6 +129,30 @@ public sealed partial class Backend
     });
     }
 
+    /// Adds the launcher to Steam as a game of its own, for every Steam user on this PC,
+    /// with the first game's icon and artwork.
+    void SteamCommand(JsonNode m)
+    {
+        string? steam = Steam.Folder();
+        if (steam == null) { Toast("Steam was not found on this PC.", "error"); return; }
+        // Steam writes its shortcuts back when it exits, over what is added now.
+        if (Steam.Running()) { Toast("Close Steam first: it writes its shortcuts back when it exits.", "info"); return; }
+        string folder;
+        lock (gate) folder = GameFiles.GameFolder(ls.S, "u1");
+        string target = ShortcutTarget();
+        Directory.CreateDirectory(artCache);
+        string icon = Path.Combine(artCache, "steam.ico");
+        // No icon0 in the game folder: Steam shows its own icon.
+        if (!ShortcutIcon.Write(folder, icon)) icon = "";
+        List<string> users = Steam.UserConfigs(steam);
+        foreach (string config in users)
+        {
+            Steam.AddShortcut(Path.Combine(config, "shortcuts.vdf"), "Uncharted", target, installation, icon);
+            SteamArt.Write(folder, Path.Combine(config, "grid"), Steam.ShortcutId($"\"{target}\"", "Uncharted"));
+        }
+        Toast($"Uncharted was added to Steam for {users.Count} Steam user{(users.Count == 1 ? "" : "s")}.", "gold");
+    }
+
     readonly Queue<string> prepQueue = new();
 
     /// Called on the run thread when the game ends: the next one in the 'prepare all'

@@ -62,6 +62,124 @@ public sealed partial class Backend
         });
     }
 
+    /// Starts the game and hands its output and its end to OnGameLine and OnGameExit.
+    /// Everything taken before the run begins is given back when the start fails.
+    void Play(string? game, bool prepare = false, bool collection = false, bool speedCheck = false,
+        StartInto? into = null, bool benchmark = false, Action? aboutToStart = null, Action? aboutToShow = null)
+    {
+        if (!ClaimIdle()) { Toast("The game is already running.", "info"); return; }
+        string start;
+        bool available;
+        lock (gate)
+        {
+            // A game the page names, else the start game, else the first one.
+            start = game != null && Tables.GameKeys.Contains(game) ? game
+                : GameFiles.Str(ls.S, "start") is { } x && Tables.GameKeys.Contains(x) ? x : "u1";
+            available = GameFiles.Available(ls.S, start);
+        }
+        if (!available)
+        {
+            ReleaseIdle();
+            Toast("Choose the folder of " + Tables.GameTitle(start) + " (the one with its executable) on the Game page.", "info");
+            Go("game");
+            return;
+        }
+        // The role is held for the whole run, so another launcher of this installation cannot
+        // start the game beside it.
+        gameLease = Instances.Claim("game", installation);
+        if (gameLease == null)
+        {
+            ReleaseIdle();
+            Toast("Another launcher of this installation is running the game.", "info");
+            return;
+        }
+        bool minimized = false;
+        bool closeOnPlay;
+        try
+        {
+            Dictionary<string, string> env;
+            string header, logDir;
+            lock (gate)
+            {
+                // Build takes the game's own controls into the settings, so it works on ls.S.
+                env = GameEnv.Build(paths, ls.S, start, vramMib);
+                header = GameEnv.LogHeader(paths, ls.S, version, start);
+                logDir = GameEnv.LogLocation(paths, ls.S).Dir;
+                closeOnPlay = ls.On("close_on_play");
+            }
+            if (prepare) env["BB_PREPARE_ONLY"] = "1";
+            // As --print-env --collection: the game opens on the collection's menu.
+            if (collection) env.Remove("BB_SKIP_COLLECTION_MENU");
+            if (into != null) env[into.Env] = into.Value;
+            if (benchmark)
+            {
+                env["BB_BENCHMARK"] = "1";
+                // Only reports written after this moment are this run's.
+                benchRun = (start, DateTime.UtcNow);
+            }
+            if (speedCheck) speed = new SpeedCheck();
+            string title = Tables.GameTitle(start);
+            watch = new RunWatch(title, prepare);
+            prepText = null;
+            Status(prepare ? "Preparing shaders for " + title + "…" : "Starting " + title + "…");
+            runLog = GameEnv.OpenRunLog(logDir);
+            GameEnv.WriteLogText(runLog, header);
+            AppendLog(header);
+            // Just before the process: LoadSave writes its save request here.
+            aboutToStart?.Invoke();
+            if (into != null)
+            {
+                // Read after aboutToStart, which may have changed the text.
+                string line = "Starting " + into.Text + "\n";
+                GameEnv.WriteLogText(runLog, line);
+                AppendLog(line);
+            }
+            GameRun r = GameRun.Start(paths, env);
+            r.OnLine += OnGameLine;
+            r.OnExit += code =>
+            {
+                string? crash = OnGameExit(code, start);
+                aboutToShow?.Invoke();
+                // The window comes back only when the run put it away.
+                if (!minimized || closed) return;
+                host.Activate();
+                if (crash != null) host.Attention("The game stopped", crash);
+            };
+            lock (gate)
+            {
+                run = r;
+                starting = false;
+            }
+            SavesWhileRunning(true);
+            SendState();
+            r.Begin();
+        }
+        catch (Exception e)
+        {
+            try { runLog?.Dispose(); }
+            catch { }
+            runLog = null;
+            watch = null;
+            speed = null;
+            benchRun = null;
+            statusText = statusKind = null;
+            lock (gate)
+            {
+                gameLease?.Dispose();
+                gameLease = null;
+                starting = false;
+            }
+            Toast("The game could not start: " + e.Message, "error");
+            SendState();
+            return;
+        }
+        if (closeOnPlay)
+        {
+            minimized = true;
+            host.Minimize();
+        }
+    }
+
     void Status(string? text, string kind = "gold")
     {
         statusText = text;
@@ -130,7 +248,8 @@ public sealed partial class Backend
                                   ["percent"] = w.PrepPercent, ["entered"] = w.Entered });
     }
 
-    void OnGameExit(int code, string start)
+    /// Returns the status when the game crashed, for the window's notice.
+    string? OnGameExit(int code, string start)
     {
         RunWatch w = watch!;
         SpeedCheck? check = speed;
@@ -162,7 +281,7 @@ public sealed partial class Backend
             gameLease = null;
         }
         // After close, nothing more goes to the window.
-        if (closed) return;
+        if (closed) return null;
         AppendLog($"\n— the game exited (code {code}) —\n");
         var exit = w.ExitStatus(code, stopping, out bool crashed);
         Status(exit?.Item1, exit?.Item2 ?? "muted");
@@ -192,9 +311,11 @@ public sealed partial class Backend
         // preparing shaders.
         if (crashed && !w.Entered && !w.Preparing) OfferRollback();
         if (w.Preparing) NextPreparation(code, stopping);
+        string? crash = crashed ? statusText : null;
         // Cleared after the sends, so the next state shows the default ready text.
         statusText = null;
         statusKind = null;
+        return crash;
     }
 
     void AppendLog(string text) =>

@@ -163,6 +163,17 @@ public sealed partial class Backend
         });
     }
 
+    /// Undoes a version change that stopped halfway, on the player's request.
+    void RepairCommand(JsonNode m)
+    {
+        if (!ClaimUpdate()) return;
+        string? text;
+        try { text = Versions.RepairInterrupted(installation); }
+        finally { ReleaseUpdate(); }
+        SendVersions(text == null ? ("There was nothing to repair.", "muted")
+            : (text, text.Contains("could not") ? "error" : "gold"));
+    }
+
     void AskChange(string name, string? url, string? page, string? backup)
     {
         if (GameBusy) { Toast("Close the game before changing the version.", "info"); return; }

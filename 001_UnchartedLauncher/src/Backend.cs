@@ -285,6 +285,23 @@ public sealed partial class Backend
         }
     }
 
+    /// Called under gate. The option goes into bbport.ini with the options its value brings
+    /// along, and the file is read back so the settings show what it now holds.
+    void SetOptionIn(Option opt, object value)
+    {
+        string? normal = opt.Normal(value);
+        if (normal == null)
+        {
+            Log.Write($"option {opt.Key}: value refused");
+            return;
+        }
+        var updates = new Dictionary<string, string> { [opt.Key] = normal };
+        if (opt.Sets.TryGetValue(normal, out var along))
+            foreach (var (key, v) in along) updates[key] = v;
+        Store.WriteIni(paths.IniPath, updates);
+        ls.ReadStore();
+    }
+
     void SetPortable(bool on)
     {
         try { ls.SetPortable(on); }

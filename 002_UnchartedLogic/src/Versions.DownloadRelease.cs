@@ -118,7 +118,7 @@ public static partial class Versions
     /// MaxUnpacked, and every file's recorded checksum is rechecked as it is read - a
     /// damaged download stops here instead of becoming an installation. Whatever goes
     /// wrong the caller clears the folder.
-    private static void Extract(string archive, string to)
+    internal static void Extract(string archive, string to)
     {
         // The prefix with its own separator: a sibling folder that merely starts with
         // the same letters is not inside.
