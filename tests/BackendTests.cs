@@ -50,7 +50,7 @@ public sealed class BackendTests : IDisposable
         b = new Backend(host, new Content(), new Paths(In("port"), vars), In("launcher"));
     }
 
-    static string Stubs([CallerFilePath] string here = "") =>
+    internal static string Stubs([CallerFilePath] string here = "") =>
         Path.Combine(Path.GetDirectoryName(Path.GetDirectoryName(here))!, "stubs", "port");
 
     void Cmd(string c, string fields = "") => b.OnMessage($$"""{"t":"cmd","c":"{{c}}"{{fields}}}""", []);

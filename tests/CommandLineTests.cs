@@ -31,7 +31,7 @@ public class CommandLineTests : IDisposable
     /// A copy of the port stand-in, and a first game folder the launcher's settings point at.
     string PortAndGame()
     {
-        Uncharted.Logic.Versions.CopyTree(StubPort, Port);
+        Uncharted.Logic.Versions.CopyTree(BackendTests.Stubs(), Port);
         string game = Path.Combine(root, "game");
         Directory.CreateDirectory(Path.Combine(game, "u1data"));
         File.WriteAllText(Path.Combine(game, "eboot.bin"), "stand-in");
@@ -39,11 +39,6 @@ public class CommandLineTests : IDisposable
         File.WriteAllText(Path.Combine(root, "data", "launcher_settings.json"), new JsonObject { ["game_dir"] = game }.ToJsonString());
         return game;
     }
-
-    /// The port stand-in in the checkout (the test project records where the checkout is).
-    public static string StubPort => Path.Combine(typeof(CommandLineTests).Assembly
-        .GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
-        .Cast<System.Reflection.AssemblyMetadataAttribute>().First(a => a.Key == "Checkout").Value!, "stubs", "port");
 
     [Fact]
     public void PrintEnvWritesTheGameEnvironmentForTheAskedGame()
