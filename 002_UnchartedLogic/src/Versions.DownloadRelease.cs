@@ -162,6 +162,10 @@ public static partial class Versions
             output.Close();
             if ((crc ^ 0xFFFFFFFF) != entry.Crc32)
                 throw new InvalidDataException(entry.FullName + ": bad CRC-32");
+            // Off Windows the release's programs need their run bit, which the zip keeps in the
+            // high half of the external attributes.
+            if (!OperatingSystem.IsWindows() && (entry.ExternalAttributes >> 16 & 0x1FF) is int mode and not 0)
+                File.SetUnixFileMode(path, (UnixFileMode)mode);
         }
     }
 }
