@@ -97,7 +97,7 @@ public sealed partial class Backend
         try
         {
             string zip = Report.Make(paths, s, version, Log.FilePath!, vramMib,
-                Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory));
+                Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.Create));
             // Named before the folder opens, so a folder that does not open still leaves the
             // player knowing where the zip is.
             Toast("The report is on your desktop: " + Path.GetFileName(zip) + ". Attach it to your message.", "gold");

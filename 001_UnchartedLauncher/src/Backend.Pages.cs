@@ -21,7 +21,7 @@ public sealed partial class Backend
     On("fsr4", m =>
     {
         // Repeated clicks during a download are ignored.
-        if (fsr4Busy) return;
+        if (fsr4Busy || (string?)m["id"] == "no") return;
         if ((string?)m["id"] != "yes")
         {
             // The download runs only when the same command comes back with id "yes".

@@ -46,11 +46,13 @@ public sealed partial class Backend
                 JsonNode? list = Versions.GithubJson((string?)Tables.Launcher["releases_list_api"]).GetAwaiter().GetResult();
                 // Anything but an array becomes an IOException, so it shows the same note.
                 releases = list as JsonArray ?? throw new IOException("unexpected answer from GitHub");
+                releasesLoading = false;
                 SendVersions(null);
             }
             catch (IOException e)
             {
                 // Only IOException is handled here; other errors reach the toast in OnMessage.
+                releasesLoading = false;
                 SendVersions(("Could not load the list of versions: " + e.Message, "muted"));
             }
             finally { releasesLoading = false; }
@@ -108,7 +110,7 @@ public sealed partial class Backend
                 SendVersions((StuckNote, "error"));
                 return;
             }
-            if (updating || RefusePlayerFolders(new[] { paths.VersionsDir })) return;
+            if (updating || (string?)m["id"] == "no" || RefusePlayerFolders(new[] { paths.VersionsDir })) return;
             // The count is taken as bytes and shown as MB: shifting by 20 divides by 1,048,576, so
             // 3,221,225,472 gives 3072.
             backupsMb ??= Versions.FolderSize(paths.VersionsDir) >> 20;
@@ -141,7 +143,7 @@ public sealed partial class Backend
         On("update.install", m =>
         {
             // Set only by CheckUpdate after a newer release was found.
-            if (updateOffer is not { } offer) return;
+            if (updateOffer is not { } offer || (string?)m["id"] == "no") return;
             if ((string?)m["id"] != "yes")
             {
                 if (GameBusy) { Toast("Close the game before updating.", "info"); return; }

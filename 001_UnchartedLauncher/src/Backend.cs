@@ -624,7 +624,7 @@ public sealed partial class Backend
         string target = ShortcutTarget();
         try
         {
-            ShellLink.Create(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
+            ShellLink.Create(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory, Environment.SpecialFolderOption.Create),
                 "Uncharted.lnk"), target, "", installation, target, 0);
             Toast("Shortcut created on the desktop.", "gold");
         }
