@@ -96,11 +96,13 @@ public sealed class GameFilesTests : IDisposable
         Shaders.ClearCache(p);
         Assert.False(Shaders.Prepared(p, s, "u1"));
         Assert.Empty(Directory.GetFileSystemEntries(Path.Combine(root, "port", "user")));
-        // user_dir moves the cache, BB_GPU_CACHE_DIR wins over it.
+        // user_dir moves the saves, not the cache; BB_GPU_CACHE_DIR does, from extra_env first.
         Put("", "mine", "cache", "u1.prepared");
         s["user_dir"] = Path.Combine(root, "mine");
-        Assert.True(Shaders.Prepared(p, s, "u1"));
-        Assert.False(Shaders.Prepared(Port("BB_GPU_CACHE_DIR", Dir("gpu")), s, "u1"));
+        Assert.False(Shaders.Prepared(p, s, "u1"));
+        Assert.True(Shaders.Prepared(Port("BB_GPU_CACHE_DIR", Dir("mine", "cache")), s, "u1"));
+        s["extra_env"] = "BB_GPU_CACHE_DIR=" + Dir("gpu");
+        Assert.False(Shaders.Prepared(Port("BB_GPU_CACHE_DIR", Dir("mine", "cache")), s, "u1"));
     }
 
     /// A TRP: big-endian header, 64-byte entries from 0x60, the files after them.

@@ -12,13 +12,15 @@ public static class Shaders
         return File.Exists(keys) ? (Path.Combine(p.ShadersDir, key + "_variants.txt"), keys) : null;
     }
 
-    /// Where the game keeps its cache: BB_GPU_CACHE_DIR, else cache under user_dir or the
-    /// default user folder.
+    /// Where the game keeps its cache, as GameEnv.LogHeader names it: an extra_env
+    /// BB_GPU_CACHE_DIR (the last one), else the launcher's own, else cache in the port's user
+    /// folder; user_dir moves the saves, not the cache.
     static string CacheDir(Paths p, JsonObject s)
     {
-        string user = GameFiles.Str(s, "user_dir").Trim();
-        return p.GetEnv("BB_GPU_CACHE_DIR") is { Length: > 0 } env ? Path.TrimEndingDirectorySeparator(env)
-            : Path.Combine(user.Length > 0 ? user : p.UserDir, "cache");
+        const string name = "BB_GPU_CACHE_DIR=";
+        string? extra = Py.Split(GameFiles.Str(s, "extra_env")).LastOrDefault(kv => kv.StartsWith(name))?[name.Length..];
+        return extra ?? (p.GetEnv("BB_GPU_CACHE_DIR") is { Length: > 0 } env ? Path.TrimEndingDirectorySeparator(env)
+            : Path.Combine(p.UserDir, "cache"));
     }
 
     // The game writes this marker when a preparation ends well.

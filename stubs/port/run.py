@@ -135,7 +135,8 @@ def main():
     key = env("BB_EXE", "u1")
     game = env("BB_GAME_DIR")
     user = env("BB_USER_DIR") or os.path.join(env("BB_DATA_DIR", HERE), "user")
-    cache = env("BB_GPU_CACHE_DIR") or os.path.join(user, "cache")
+    # The cache stays in the port's own user folder whatever BB_USER_DIR says.
+    cache = env("BB_GPU_CACHE_DIR") or os.path.join(env("BB_DATA_DIR", HERE), "user", "cache")
     seconds = float(env("STUB_SECONDS", "3"))
     exe = os.path.join(game, EXES.get(key, key))
     if key not in EXES or not game or not os.path.isfile(exe):
