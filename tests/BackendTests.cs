@@ -147,7 +147,8 @@ public sealed class BackendTests : IDisposable
         host.Wait("state", s => (bool)s["running"]!);
         Assert.Equal("u1 continue SAVEDATA010\n", File.ReadAllText(request));
         RunToExit();
-        Assert.False(File.Exists(request));
+        // The request goes once the exit is handled, just after the state that says so.
+        Assert.True(SpinWait.SpinUntil(() => !File.Exists(request), 5000));
     }
 
 
