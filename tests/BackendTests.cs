@@ -6,6 +6,7 @@ using Uncharted.Launcher;
 using Uncharted.Logic;
 
 /// Backend's jobs, asked for as the page asks, with the port stand-in as the game.
+[Collection("GameFiles")]   // its Paths set the static GameFiles.IndexDir too
 public sealed class BackendTests : IDisposable
 {
     readonly string root = Path.Combine(Path.GetTempPath(), "backend-" + Guid.NewGuid().ToString("N"));

@@ -2,6 +2,7 @@ using System.Text.Json.Nodes;
 using Uncharted.Logic;
 
 // The two embedded tables, read through the code that reads them.
+[Collection("GameFiles")]   // its Paths set the static GameFiles.IndexDir too
 public class DataTests : IDisposable
 {
     readonly string dir = Path.Combine(Path.GetTempPath(), "datatests-" + Guid.NewGuid().ToString("N"));

@@ -7,7 +7,7 @@ using Org.BouncyCastle.Crypto.Parameters;
 using Uncharted.Launcher;
 using Uncharted.Logic;
 
-/// GameFiles.IndexDir is static and every Paths sets it: these tests run one at a time.
+/// GameFiles.IndexDir is static and every Paths sets it: the classes that make one run one at a time.
 [Collection("GameFiles")]
 public sealed class GameFilesTests : IDisposable
 {

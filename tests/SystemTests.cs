@@ -1,6 +1,7 @@
 using System.Text.Json.Nodes;
 using Uncharted.Logic;
 
+[Collection("GameFiles")]   // its Paths set the static GameFiles.IndexDir too
 public class SystemTests
 {
     static string TempDir()
