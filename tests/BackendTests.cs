@@ -186,17 +186,41 @@ public sealed class BackendTests : IDisposable
     }
 
     [Fact]
-    public void ShortcutIsAShellLinkOnTheDesktop()
+    public void ShortcutIsADesktopEntryThatStartsTheLauncher()
     {
         OnDesktop();
         File.WriteAllText(In("port", "Uncharted.exe"), "");
         Cmd("shortcut");
         Assert.Equal("gold", (string?)host.Wait("toast")["kind"]);
-        byte[] lnk = File.ReadAllBytes(In("desktop", "Uncharted.lnk"));
-        Assert.Equal(0x4C, lnk[0]);
-        Assert.Equal(new Guid("00021401-0000-0000-C000-000000000046"), new Guid(lnk.AsSpan(4, 16)));
-        // The target as the Unicode local base path.
-        Assert.Contains(Convert.ToHexString(Encoding.Unicode.GetBytes(In("port", "Uncharted.exe"))), Convert.ToHexString(lnk));
+        string entry = In("desktop", "Uncharted.desktop");
+        string[] lines = File.ReadAllLines(entry);
+        Assert.Equal(["[Desktop Entry]", "Type=Application"], lines[..2]);
+        Assert.Contains($"Exec=\"{In("port", "Uncharted.exe")}\"", lines);
+        Assert.Contains($"Path={In("port")}", lines);
+        Assert.True(File.GetUnixFileMode(entry).HasFlag(UnixFileMode.UserExecute));
+    }
+
+    [Fact]
+    public void BindingsSetOnThePageGoIntoInputIniAtOnceAndOutlastPlay()
+    {
+        Start(port: true);
+        string ini = In("port", "input.ini");
+        Cmd("reset", ""","id":"yes" """);   // input.ini as the defaults have it
+        host.Wait("toast");
+        Cmd("set", ""","key":"key_bindings","value":{"jump":"K"}""");
+        host.Wait("state");
+        Cmd("set", ""","key":"pad_bindings","value":{"cross":"melee"}""");
+        host.Wait("state");
+        Assert.Contains("jump=K\n", File.ReadAllText(ini));
+        Assert.Contains("cross=melee\n", File.ReadAllText(ini));
+        Cmd("play");
+        var settings = RunToExit().state["settings"]!;
+        Assert.Equal(("K", "melee"), ((string?)settings["key_bindings"]!["jump"], (string?)settings["pad_bindings"]!["cross"]));
+        // A rebinding the game writes while the launcher is closed is taken in at the next start.
+        b.Shutdown();
+        File.WriteAllText(ini, File.ReadAllText(ini).Replace("jump=K", "jump=J"));
+        settings = LauncherSettings.Load(new Paths(In("port"), new Dictionary<string, string> { ["APPDATA"] = In("appdata") })).S;
+        Assert.Equal(("J", "melee"), ((string?)settings["key_bindings"]!["jump"], (string?)settings["pad_bindings"]!["cross"]));
     }
 
     [Fact]
@@ -216,6 +240,18 @@ public sealed class BackendTests : IDisposable
         Assert.Contains("was undone", (string)host.Wait("versions")["note"]!);
         Assert.True(File.Exists(In("port", "a.txt")) && File.Exists(In("new", "b.txt")));
         Assert.False(File.Exists(In("port", "versions", Versions.JournalName)));
+    }
+
+    [Fact]
+    public void VersionChangeKeepsTheInstalledReleaseUnderItsOwnName()
+    {
+        Start(port: true, game: false);   // release.txt: v1.0.0
+        File.WriteAllText(In("port", "Uncharted.exe"), "");
+        CommandLineTests.Release(In("port", "versions", "1.1.0"), "1.1.0");
+        Cmd("versions.change", ""","name":"1.0.0" """);
+        Assert.StartsWith("Choose another version", (string)host.Wait("versions")["note"]!);
+        Cmd("versions.change", ""","name":"1.1.0" """);
+        Assert.Contains("Version 1.0.0 is kept in the versions folder", (string)host.Wait("ask")["text"]!);
     }
 
     [Theory]

@@ -84,7 +84,7 @@ public class CommandLineTests : IDisposable
     }
 
     /// A release as the tables' whole_release asks: the frozen launcher first, then its folders.
-    static void Release(string folder, string name)
+    internal static void Release(string folder, string name)
     {
         foreach (var dir in new[] { "scripts", "shaders", "bin", "notes" })
             Directory.CreateDirectory(Path.Combine(folder, dir));

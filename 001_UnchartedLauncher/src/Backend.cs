@@ -167,6 +167,11 @@ public sealed partial class Backend
                     // clone is stored.
                     ls.S[key] = m["value"]?.DeepClone();
                     ls.SaveQuiet();
+                    // A binding goes into input.ini at once, as reset does, so that a difference
+                    // found there before the next run is the game's.
+                    if (key is "key_bindings" or "pad_bindings")
+                        try { Controls.WriteInputIni(paths, ls.S); }
+                        catch { }
                 }
             }
             // Sent outside the lock: SendState takes gate itself and posts to the window.

@@ -10,11 +10,11 @@ internal static class Headless
     [DllImport("user32", CharSet = CharSet.Unicode)]
     private static extern int MessageBoxW(nint h, string text, string caption, uint flags);
 
-    /// <summary>The version this launcher was built as.</summary>
+    /// <summary>The version this launcher was built as: the release the port folder holds, else the build's stamp.</summary>
     public static string PortVersion(Paths p)
     {
-        // A leading v or V is dropped, so a tag "v1.2" would read "1.2".
-        return "ci/linux-test".TrimStart('v', 'V');
+        // A leading v or V is dropped (ReleaseName does it for the release file), so a tag "v1.2" would read "1.2".
+        return Versions.ReleaseName(p.PortDir) ?? "ci/linux-test".TrimStart('v', 'V');
     }
 
     /// <summary>A message: a box on Windows, the terminal elsewhere.</summary>

@@ -1,13 +1,24 @@
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace Uncharted.Logic;
 
 /// A Windows shortcut (.lnk) written straight in the Shell Link format (MS-SHLLINK),
 /// without the shell's COM objects, so a shortcut can be made wherever the launcher runs.
+/// Off Windows, the desktop's own launcher file stands beside the asked name instead.
 public static class ShellLink
 {
     public static void Create(string lnk, string target, string args, string workDir, string icon, int iconIndex)
     {
+        if (!OperatingSystem.IsWindows())
+        {
+            // A freedesktop desktop entry with its run bit; the target is quoted as Exec asks.
+            string entry = Path.ChangeExtension(lnk, ".desktop");
+            File.WriteAllText(entry, $"[Desktop Entry]\nType=Application\nName={Path.GetFileNameWithoutExtension(lnk)}\n" +
+                $"Exec=\"{Regex.Replace(target, @"[""`$\\]", @"\$0")}\" {args}".TrimEnd() + $"\nPath={workDir}\n");
+            File.SetUnixFileMode(entry, File.GetUnixFileMode(entry) | UnixFileMode.UserExecute | UnixFileMode.GroupExecute | UnixFileMode.OtherExecute);
+            return;
+        }
         using var w = new BinaryWriter(File.Create(lnk));
         // ShellLinkHeader: its size, the link class id, then the flags HasLinkInfo, HasWorkingDir,
         // HasArguments, HasIconLocation and IsUnicode.

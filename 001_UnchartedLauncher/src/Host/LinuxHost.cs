@@ -24,6 +24,10 @@ public sealed class LinuxHost : IHost
 	public LinuxHost(Content content, string dataDir, bool devTools)
 	{
 		this.content = content;
+		// .NET's SIGCHLD action is kept before the window, as WebKit's processes put GLib's over it.
+		// .NET sets it with its first child process; the registration sets it now.
+		childWatch = PosixSignalRegistration.Create(PosixSignal.SIGCHLD, _ => { });
+		sigaction(SIGCHLD, null, childAction);
 
 		win = new PhotinoWindow(null)
 			.SetTitle("Uncharted")
@@ -128,6 +132,9 @@ public sealed class LinuxHost : IHost
 
 	void OnMessage(string json)
 	{
+		// The page's first message comes once WebKit's processes run: .NET's SIGCHLD action is set
+		// again, so that every process the launcher starts is seen to end.
+		if (!childActionBack) childActionBack = sigaction(SIGCHLD, childAction, null) == 0;
 		var paths = new List<string>();
 		foreach (Match m in FilePath.Matches(json)) paths.Add(Uri.UnescapeDataString(m.Groups[1].Value));
 
@@ -226,6 +233,14 @@ public sealed class LinuxHost : IHost
 		return picked is { Length: > 0 } ? picked[0] : null;
 	}
 
+	const int SIGCHLD = 17;
+	// The struct sigaction, held whole as bytes (152 on x86-64 Linux).
+	readonly byte[] childAction = new byte[256];
+	// Held for the window's life, so that .NET keeps its action.
+	readonly PosixSignalRegistration childWatch;
+	bool childActionBack;
+	[DllImport("libc", EntryPoint = "sigaction")]
+	static extern int sigaction(int signal, byte[]? action, byte[]? old);
 	[DllImport("libgobject-2.0.so.0", EntryPoint = "g_signal_connect_data")]
 	static extern ulong g_signal_connect_data(nint instance, string signal, AddedFn handler, nint data, nint destroy, int flags);
 	[DllImport("libgobject-2.0.so.0", EntryPoint = "g_type_check_instance_is_a")]
