@@ -46,6 +46,7 @@ const opened = {
   versions: () => cmd('versions.load'),
   bench: () => cmd('bench.history'),
   saves: () => loadSaves(),
+  log: () => { $('#log').scrollTop = $('#log').scrollHeight; },
 };
 function go(p) {
   if (!$('#p-' + p)) p = 'home';
@@ -74,6 +75,8 @@ function render() {
 
 const gameOf = key => S.games.find(g => g.key === key) || S.games[0];
 const title = key => (gameOf(key) || {}).title || key;
+// A chapter and its title; the tables' plain "Chapter N" for an unknown title is shown once.
+const chapter = (n, t) => t && t !== `Chapter ${n}` ? `Chapter ${n} · ${t}` : `Chapter ${n}`;
 
 // A game's picture with the player's crop: zoom around the point x, y (0..1 each).
 function artImg(url, crop) {
@@ -86,6 +89,8 @@ function artImg(url, crop) {
   return el('div', { class: 'art' }, img);
 }
 const crops = () => S.settings.art_crops || {};
+// The crop is applied only while art_<key> names the player's own picture.
+const cropOf = key => S.settings['art_' + key] ? crops()[key] : null;
 
 function home() {
   const st = S.settings, g = gameOf(S.start);
@@ -104,7 +109,7 @@ function home() {
   fill('#cards', S.games.map(x => el('div', {
     class: 'card' + (x.key === S.start ? ' on' : '') + (x.available ? '' : ' gone'),
     onclick: () => x.key !== S.start && set('start', x.key),
-  }, artImg(x.art, crops()[x.key]), el('div', { class: 'txt' }, el('b', {}, x.title),
+  }, artImg(x.art, cropOf(x.key)), el('div', { class: 'txt' }, el('b', {}, x.title),
     el('span', { class: 'desc' }, !x.available ? 'Not in the game folder'
       : [x.version && 'version ' + x.version, x.unsupported ? 'no shader preparation for this version'
         : x.prepared === true ? 'shaders prepared' : x.prepared === false ? 'shaders not prepared' : null]
@@ -119,7 +124,7 @@ function home() {
     : [btn(straight ? 'Continue' : 'Play', () => straight ? cmd('continue', { game: cont.game })
         : cmd('play', { game: S.start, prepare: false, collection: false, bench: false }), { class: 'main big' }),
        cont && !straight && btn('Continue', () => cmd('continue', { game: cont.game }))]);
-  fill('#cont', cont ? 'Last save: ' + [cont.known ? `Chapter ${cont.chapter}` : null, cont.chapterTitle,
+  fill('#cont', cont ? 'Last save: ' + [cont.known ? chapter(cont.chapter, cont.chapterTitle) : cont.chapterTitle,
     cont.date].filter(Boolean).join(' · ') : '');
 
   const ps = S.prepStatus || {}, text = run && run.prep || ps.text || '';
@@ -130,7 +135,7 @@ function home() {
   fill('#preprow',
     g && g.prepared === true ? btn('Prepare again', () => cmd('prepAgain'), { disabled: S.running })
       : btn('Prepare', () => cmd('play', { game: S.start, prepare: true, collection: false, bench: false }),
-        { disabled: S.running || !g || g.prepared == null }),
+        { disabled: S.running || !g || g.prepared == null || !!g.unsupported }),
     btn('Prepare all', () => cmd('prepareAll'), { disabled: S.running }));
 
   fill('#homefoot',
@@ -170,10 +175,10 @@ function game() {
     S.games.map(g => folderRow('game_dir_' + g.key, title(g.key), 'Only when this game is in a folder of its own.')),
     folderRow('user_dir', 'Saves and shader cache', 'Empty: the port\'s own user folder.'));
   fill('#ready', S.ready);
-  fill('#arts', S.games.map(g => el('div', { class: 'item' }, artImg(g.art, crops()[g.key]),
+  fill('#arts', S.games.map(g => el('div', { class: 'item' }, artImg(g.art, cropOf(g.key)),
     el('div', { class: 'grow' }, g.title),
     btn('Choose a picture…', () => cmd('art.pick', { key: g.key })),
-    g.art && btn('Crop', () => cropDialog(g.key, g.art, 'current')),
+    g.art && S.settings['art_' + g.key] && btn('Crop', () => cropDialog(g.key, g.art, 'current')),
     S.settings['art_' + g.key] && btn('Back to ours', () => cmd('art', { key: g.key, reset: true })))));
   fill('#shortcuts', btn('Desktop shortcut', () => cmd('shortcut')), btn('Add to Steam', () => cmd('steam', {})));
 }
@@ -338,7 +343,7 @@ function saves() {
 function savesList(m) {
   const game = m.game;
   const item = (s, kind) => el('div', { class: 'item' }, artImg(s.picture || `img/${game}.jpg`),
-    el('div', { class: 'grow' }, el('span', {}, [s.known ? `Chapter ${s.chapter}` : null, s.chapterTitle].filter(Boolean).join(' · '),
+    el('div', { class: 'grow' }, el('span', {}, s.known ? chapter(s.chapter, s.chapterTitle) : s.chapterTitle,
       s.playing && tag('being played'), s.new && tag('new')),
       el('span', { class: 'muted' }, [s.name, s.date].filter(Boolean).join(' · '))),
     btn('Load', () => cmd('saves.load', { game, kind, digit: s.digit })),
@@ -355,9 +360,9 @@ function savesList(m) {
 }
 
 function checkpointList(m) {
-  fill('#savelist', m.nowName && el('p', { class: 'gold' }, 'Your save is at: ' + m.nowName),
+  fill('#savelist', m.nowName && el('p', { class: 'gold' }, 'Your save is at: ' + m.nowName.replace(/^(Chapter \d+) · \1\b/, '$1')),
     m.list.map(c => el('div', { class: 'item' + (c.row === m.nowRow ? ' now' : '') },
-      el('div', { class: 'grow' }, el('span', {}, `Chapter ${c.chapter} · ${c.chapterTitle}`),
+      el('div', { class: 'grow' }, el('span', {}, chapter(c.chapter, c.chapterTitle)),
         el('span', { class: 'muted' }, `Checkpoint ${c.number}: ${c.name}`)),
       btn('Play from here', () => cmd('checkpoints.play', { game: m.game, task: c.task })))));
 }
@@ -394,7 +399,7 @@ function bench() {
     bn.fps && !d && el('p', {}, 'Now: ', el('b', {}, bn.fps), ' fps'),
     d && el('p', {}, el('b', {}, `Average ${d.avg} fps`), ` · low ${d.low} · worst ${d.worst} · ${d.windows} windows`),
     f && [el('p', { class: 'error' }, f.text),
-      f.offer === 'prepare' && btn('Prepare the shaders', () => cmd('play', { game: f.game, prepare: true, collection: false, bench: false })),
+      f.offer === 'prepare' && btn('Prepare the shaders', () => { bn = {}; bench(); cmd('play', { game: f.game, prepare: true, collection: false, bench: false }); }),
       f.offer === 'quick' && btn('Run the quick check instead', () => benchRun(true))],
     l && el('p', {}, el('b', {}, `Result: ${l.avg} fps average`), ` · 1% low ${l.low1} · worst ${l.worst} ms`,
       p && el('span', { class: 'muted' }, ` (before: ${p.avg} fps, ${p.time})`)));
@@ -449,9 +454,8 @@ function advanced() {
     el('div', { class: 'opt' }, el('div', {}, 'Extra environment variables for the game',
       el('div', { class: 'desc' }, 'NAME=value pairs separated by spaces.'),
       el('input', { type: 'text', key: 'extra_env', value: st.extra_env || '', onchange: e => set('extra_env', e.target.value) }))),
-    setting('prep_unknown_versions', 'Prepare shaders for game versions the port does not know'),
     setting('check_updates', 'Check for updates when the launcher opens'),
-    setting('close_on_play', 'Close the launcher when the game starts'),
+    setting('close_on_play', 'Minimize the launcher while the game runs'),
     setting('play_main_menu', 'Play opens the main menu', null, null, null, 'Off: Play goes straight on from the last save.'),
     setting('notes_hide_after_update', 'Do not show the release notes after an update'),
     el('div', { class: 'opt' }, el('div', {}, 'Text size'), el('select', { onchange: e => set('launcher_text_size', e.target.value) },
@@ -460,6 +464,7 @@ function advanced() {
     setting('rail_wide', 'Wide page list'),
     el('div', { class: 'opt' }, el('div', {}, 'Portable', el('div', { class: 'desc' }, 'Keep the launcher\'s settings beside the launcher.')),
       el('input', { type: 'checkbox', checked: !!S.portable, onchange: e => set('portable', e.target.checked) })));
+  fill('#advprep', setting('prep_unknown_versions', 'Prepare shaders for game versions the port does not know'));
   fill('#fsr4', fsr4 ? fsr4.text : S.fsr4);
   fill('#fsr4btn', btn('Download FSR 4', () => cmd('fsr4', {}), { disabled: !!(fsr4 && fsr4.busy) }));
   fill('#maint', btn('Clear the shader cache', () => cmd('clearCache')),
@@ -511,7 +516,7 @@ fill('#logrow', btn('Open the log file', () => cmd('open', { what: 'log' })), bt
 
 const on = {
   schema: m => { schema = m; render(); },
-  state: m => { S = m; if (!S.running) run = null; render(); if (cur === 'saves') saves(); },
+  state: m => { S = m; if (!S.running) run = null; else crash = null; render(); if (cur === 'saves') saves(); },
   toast: m => toast(m.text, m.kind),
   ask: m => ask(m.title, m.text, m.buttons, id => send({ t: 'cmd', c: m.reply, id, ctx: m.ctx })),
   go: m => go(m.page),
@@ -534,7 +539,8 @@ const on = {
   checkpoints: m => { sv.checkpoints = m; saves(); },
   trophies: m => { sv.trophies = m; saves(); },
   artpicked: m => cropDialog(m.key, m.url, 'picked'),
-  music: m => { if (m.url) { $('#music').src = m.url; if (S) music(); } },
+  // WebKitGTK's media player does not load from the page's own scheme: the element gets a blob of it.
+  music: m => { if (m.url) fetch(m.url).then(r => r.blob()).then(b => { $('#music').src = URL.createObjectURL(b); if (S) music(); }); },
   fsr4: m => { fsr4 = m; if (S) advanced(); },
   controller: m => { ctl = m; if (S) controls(); },
 };
