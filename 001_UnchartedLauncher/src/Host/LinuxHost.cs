@@ -132,9 +132,6 @@ public sealed class LinuxHost : IHost
 
 	void OnMessage(string json)
 	{
-		// The page's first message comes once WebKit's processes run: .NET's SIGCHLD action is set
-		// again, so that every process the launcher starts is seen to end.
-		if (!childActionBack) childActionBack = sigaction(SIGCHLD, childAction, null) == 0;
 		var paths = new List<string>();
 		foreach (Match m in FilePath.Matches(json)) paths.Add(Uri.UnescapeDataString(m.Groups[1].Value));
 
@@ -143,6 +140,9 @@ public sealed class LinuxHost : IHost
 		if (json.Contains("\"t\":\"ready\""))
 		{
 			pageReady = true;
+			// WebKit's processes run by now: .NET's SIGCHLD action is set again, so that every
+			// process the launcher starts is seen to end.
+			sigaction(SIGCHLD, childAction, null);
 			// The held posts go out in the order they were posted, and before Message sees the
 			// ready message.
 			foreach (var held in early) win.SendWebMessage(held);
@@ -238,7 +238,6 @@ public sealed class LinuxHost : IHost
 	readonly byte[] childAction = new byte[256];
 	// Held for the window's life, so that .NET keeps its action.
 	readonly PosixSignalRegistration childWatch;
-	bool childActionBack;
 	[DllImport("libc", EntryPoint = "sigaction")]
 	static extern int sigaction(int signal, byte[]? action, byte[]? old);
 	[DllImport("libgobject-2.0.so.0", EntryPoint = "g_signal_connect_data")]
