@@ -114,6 +114,7 @@ public sealed partial class Backend
     On("prepareAll", _ =>
     {
         if (GameBusy) return;
+        string? first;
         lock (gate)
         {
             // Only games that are present, have a shader list, run a supported version and are not
@@ -123,9 +124,10 @@ public sealed partial class Backend
                 if (GameFiles.Available(ls.S, g) && Shaders.List(paths, g) != null && GameFiles.UnsupportedVersion(ls.S, g).Length == 0
                     && Shaders.Prepared(paths, ls.S, g) != true)
                     prepQueue.Enqueue(g);
+            prepQueue.TryDequeue(out first);
         }
-        if (prepQueue.Count == 0) { Toast("All three games are prepared.", "gold"); return; }
-        Play(prepQueue.Dequeue(), prepare: true);
+        if (first == null) { Toast("All three games are prepared.", "gold"); return; }
+        Play(first, prepare: true);
     });
     }
 
@@ -159,10 +161,18 @@ public sealed partial class Backend
     /// queue, or none at all. A failed or stopped preparation ends the queue.
     void NextPreparation(int code, bool stopping)
     {
-        // Runs on the run thread. A stopped or failed preparation clears the rest of the queue.
-        if (stopping || code != 0) { prepQueue.Clear(); return; }
+        string? next;
+        // Runs on the run thread, so the queue is used under gate, as 'prepare all' fills it. A
+        // start made since the game ended (a new 'prepare all') owns the game and the queue.
+        lock (gate)
+        {
+            if (GameBusy) return;
+            // A stopped or failed preparation clears the rest of the queue.
+            if (stopping || code != 0) { prepQueue.Clear(); return; }
+            if (!prepQueue.TryDequeue(out next)) return;
+        }
         // The next start goes to a new task, off the run thread that is ending.
-        if (prepQueue.Count > 0) Task.Run(() => Play(prepQueue.Dequeue(), prepare: true));
+        Task.Run(() => Play(next, prepare: true));
     }
 
     // The picture on the play buttons: the cover of each game from its own menu,

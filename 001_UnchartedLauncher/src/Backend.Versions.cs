@@ -384,8 +384,10 @@ public sealed partial class Backend
     /// The game stopped before it ran: the player may go back to the version used before.
     void OfferRollback()
     {
-        // The first backup that is not the installed version. Frozen builds only.
-        var (before, path) = Versions.VersionBackups(paths.VersionsDir).FirstOrDefault(x => x.Item1 != Installed);
+        // The first backup that is not the installed version or its own backup folder, as the
+        // kept list leaves them out. Frozen builds only.
+        var (before, path) = Versions.VersionBackups(paths.VersionsDir)
+            .FirstOrDefault(x => x.Item1 != Installed && x.Item1 != Versions.BackupFolderName(Installed));
         if (path == null || !paths.Frozen) return;
         Ask("The game didn't start", $"Version {Installed} stopped before the game ran. Go back to {before}, " +
             "the version you used before? Your saves and settings stay as they are.", "versions.back",

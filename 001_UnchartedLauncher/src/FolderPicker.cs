@@ -49,7 +49,7 @@ internal static class FolderPicker
     /// </summary>
     public static string? Pick(nint owner, string title)
     {
-        const uint FOS_PICKFOLDERS = 0x20, FOS_FORCEFILESYSTEM = 0x40, FOS_PATHMUSTEXIST = 0x1000;
+        const uint FOS_PICKFOLDERS = 0x20, FOS_FORCEFILESYSTEM = 0x40, FOS_PATHMUSTEXIST = 0x800;
         IFileOpenDialog d = (IFileOpenDialog)new FileOpenDialogRCW();
         try
         {

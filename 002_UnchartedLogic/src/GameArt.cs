@@ -256,8 +256,9 @@ public static partial class GameArt
     public static byte[] Decode(Texture t)
     {
         int w = t.Width, h = t.Height;
-        // Images smaller than a block still count as one block per axis.
-        int blocksX = Math.Max(1, w / 4), blocksY = Math.Max(1, h / 4);
+        // Partial blocks at the edges count, as in Read; images smaller than a block still count as
+        // one block per axis.
+        int blocksX = Math.Max(1, (w + 3) / 4), blocksY = Math.Max(1, (h + 3) / 4);
         // Tiles of 8x8 blocks are laid row by row, pitch tiles wide.
         int pitch = Math.Max(1, blocksX / 8);
         var outRgba = new byte[w * h * 4];

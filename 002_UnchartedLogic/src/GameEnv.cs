@@ -156,10 +156,11 @@ public static class GameEnv
         }
         string cacheDir = p.GetEnv("BB_GPU_CACHE_DIR");
         string cache = cacheDir is { Length: > 0 } ? cacheDir : Path.Combine(p.UserDir, "cache");
-        // An extra_env BB_GPU_CACHE_DIR overrides the process value, and the last such entry wins.
+        // An extra_env BB_GPU_CACHE_DIR, in any case as Build takes it, overrides the process
+        // value, and the last such entry wins.
         foreach (string kv in Py.Split(GameFiles.Str(s, "extra_env")))
         {
-            if (kv.StartsWith("BB_GPU_CACHE_DIR="))
+            if (kv.StartsWith("BB_GPU_CACHE_DIR=", StringComparison.OrdinalIgnoreCase))
             {
                 cache = kv.Substring(kv.IndexOf('=') + 1);
             }

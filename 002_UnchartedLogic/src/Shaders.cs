@@ -13,12 +13,12 @@ public static class Shaders
     }
 
     /// Where the game keeps its cache, as GameEnv.LogHeader names it: an extra_env
-    /// BB_GPU_CACHE_DIR (the last one), else the launcher's own, else cache in the port's user
+    /// BB_GPU_CACHE_DIR in any case (the last one), else the launcher's own, else cache in the port's user
     /// folder; user_dir moves the saves, not the cache.
     static string CacheDir(Paths p, JsonObject s)
     {
         const string name = "BB_GPU_CACHE_DIR=";
-        string? extra = Py.Split(GameFiles.Str(s, "extra_env")).LastOrDefault(kv => kv.StartsWith(name))?[name.Length..];
+        string? extra = Py.Split(GameFiles.Str(s, "extra_env")).LastOrDefault(kv => kv.StartsWith(name, StringComparison.OrdinalIgnoreCase))?[name.Length..];
         return extra ?? (p.GetEnv("BB_GPU_CACHE_DIR") is { Length: > 0 } env ? Path.TrimEndingDirectorySeparator(env)
             : Path.Combine(p.UserDir, "cache"));
     }
