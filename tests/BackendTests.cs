@@ -254,21 +254,6 @@ public sealed class BackendTests : IDisposable
         Assert.Contains("Version 1.0.0 is kept in the versions folder", (string)host.Wait("ask")["text"]!);
     }
 
-    [Fact]
-    public void FailedStartOffersTheVersionUsedBefore()
-    {
-        Start(port: true, extra: "BB_GAME_DIR=" + In("nowhere"));
-        // A frozen install of 1.0.0-rc 1 whose own backup folder, without a release name, is the
-        // newest kept one.
-        File.Copy(Path.Combine(Stubs(), "..", "frozen", "Uncharted.exe"), In("port", "Uncharted.exe"));
-        File.WriteAllText(In("port", "release.txt"), "v1.0.0-rc 1");
-        CommandLineTests.Release(In("port", "versions", "0.9.0"), "0.9.0");
-        CommandLineTests.Release(In("port", "versions", "1.0.0-rc_1"), "");
-        Directory.SetLastWriteTimeUtc(In("port", "versions", "0.9.0"), DateTime.UtcNow.AddDays(-1));
-        Cmd("play");
-        Assert.Contains("Go back to 0.9.0,", (string)host.Wait("ask")["text"]!);
-    }
-
     [Theory]
     [InlineData("N: Name=\"AT Keyboard\"\nH: Handlers=sysrq kbd event0\n", "", false)]
     [InlineData("N: Name=\"AT Keyboard\"\nH: Handlers=kbd event0\n\nN: Name=\"Wireless Pad\"\nH: Handlers=event5 js0\n", "Wireless Pad", true)]

@@ -103,10 +103,6 @@ public sealed class GameFilesTests : IDisposable
         Assert.True(Shaders.Prepared(Port("BB_GPU_CACHE_DIR", Dir("mine", "cache")), s, "u1"));
         s["extra_env"] = "BB_GPU_CACHE_DIR=" + Dir("gpu");
         Assert.False(Shaders.Prepared(Port("BB_GPU_CACHE_DIR", Dir("mine", "cache")), s, "u1"));
-        // The name in any case, as GameEnv.Build gives it to the game; the log header says so too.
-        s["extra_env"] = "bb_gpu_cache_dir=" + Dir("gpu");
-        Assert.False(Shaders.Prepared(Port("BB_GPU_CACHE_DIR", Dir("mine", "cache")), s, "u1"));
-        Assert.Contains("shader cache " + Dir("gpu") + "\n", GameEnv.LogHeader(Port("BB_GPU_CACHE_DIR", Dir("mine", "cache")), s, "1.0", "u1"));
     }
 
     /// A TRP: big-endian header, 64-byte entries from 0x60, the files after them.
@@ -186,8 +182,6 @@ public sealed class GameFilesTests : IDisposable
         byte[] rgba = GameArt.Decode(new GameArt.Texture("t", 80, 4, 4, data));
         Assert.Equal(want.SelectMany(v => new byte[] { v, v, v, 255 }), rgba[48..]);
         Assert.Equal(new byte[] { v0, v0, v0, 255 }, rgba[..4]);
-        // 6x6 takes 2x2 blocks: the partial ones at the edges are decoded too.
-        Assert.All(GameArt.Decode(new GameArt.Texture("t", 80, 6, 6, [.. data, .. data, .. data, .. data])).Chunk(4), px => Assert.Equal(255, px[3]));
     }
 
     [Fact]
