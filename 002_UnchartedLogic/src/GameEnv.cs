@@ -154,17 +154,7 @@ public static class GameEnv
                 : GameFiles.NeedsIndexScan(s, start) ? "; no shipped shader index: the game files are scanned once (Advanced override)"
                 : "; shader preparation off: no index for it";
         }
-        string cacheDir = p.GetEnv("BB_GPU_CACHE_DIR");
-        string cache = cacheDir is { Length: > 0 } ? cacheDir : Path.Combine(p.UserDir, "cache");
-        // An extra_env BB_GPU_CACHE_DIR, in any case as Build takes it, overrides the process
-        // value, and the last such entry wins.
-        foreach (string kv in Py.Split(GameFiles.Str(s, "extra_env")))
-        {
-            if (kv.StartsWith("BB_GPU_CACHE_DIR=", StringComparison.OrdinalIgnoreCase))
-            {
-                cache = kv.Substring(kv.IndexOf('=') + 1);
-            }
-        }
+        string cache = Shaders.CacheDir(p, s);
         return Privacy.Clean($"Port: Uncharted {name} in {p.PortDir}, starting {start}\nFolders: saves {saves}, shader cache {cache}\n{gameLine}\n");
     }
 

@@ -12,15 +12,14 @@ public static class Shaders
         return File.Exists(keys) ? (Path.Combine(p.ShadersDir, key + "_variants.txt"), keys) : null;
     }
 
-    /// Where the game keeps its cache, as GameEnv.LogHeader names it: an extra_env
-    /// BB_GPU_CACHE_DIR in any case (the last one), else the launcher's own, else cache in the port's user
-    /// folder; user_dir moves the saves, not the cache.
-    static string CacheDir(Paths p, JsonObject s)
+    /// Where the game keeps its cache, also for GameEnv.LogHeader: an extra_env
+    /// BB_GPU_CACHE_DIR in any case, as GameEnv.Build takes it (the last one), else the launcher's
+    /// own, else cache in the port's user folder; user_dir moves the saves, not the cache.
+    internal static string CacheDir(Paths p, JsonObject s)
     {
         const string name = "BB_GPU_CACHE_DIR=";
         string? extra = Py.Split(GameFiles.Str(s, "extra_env")).LastOrDefault(kv => kv.StartsWith(name, StringComparison.OrdinalIgnoreCase))?[name.Length..];
-        return extra ?? (p.GetEnv("BB_GPU_CACHE_DIR") is { Length: > 0 } env ? Path.TrimEndingDirectorySeparator(env)
-            : Path.Combine(p.UserDir, "cache"));
+        return extra ?? (p.GetEnv("BB_GPU_CACHE_DIR") is { Length: > 0 } env ? env : Path.Combine(p.UserDir, "cache"));
     }
 
     // The game writes this marker when a preparation ends well.
@@ -40,7 +39,8 @@ public static class Shaders
     /// fails; a failed rename throws.
     public static void ClearCache(Paths p)
     {
-        string cache = CacheDir(p, new());
+        // Without a trailing separator, so the folder moves beside itself, not into itself.
+        string cache = Path.TrimEndingDirectorySeparator(CacheDir(p, new()));
         if (Directory.Exists(cache)) Directory.Move(cache, $"{cache}.cleared-{DateTime.UtcNow.Ticks}");
         DeleteClearedCaches(p);
     }
@@ -48,7 +48,7 @@ public static class Shaders
     /// Removes what earlier clearings left beside the cache; what cannot go stays for next time.
     public static void DeleteClearedCaches(Paths p)
     {
-        string cache = CacheDir(p, new());
+        string cache = Path.TrimEndingDirectorySeparator(CacheDir(p, new()));
         try
         {
             foreach (var dir in Directory.GetDirectories(Path.GetDirectoryName(cache)!, Path.GetFileName(cache) + ".cleared-*"))
