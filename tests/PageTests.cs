@@ -12,7 +12,7 @@ public class PageTests
 
     // Backend*.cs, found from this file's own place in the source tree.
     static string Backend([CallerFilePath] string here = "") => string.Concat(Directory
-        .GetFiles(Path.Combine(Path.GetDirectoryName(here)!, "..", "001_UnchartedLauncher", "src"), "Backend*.cs")
+        .GetFiles(Path.Combine(Path.GetDirectoryName(here)!, "..", "Uncharted.Launcher", "src"), "Backend*.cs")
         .Select(File.ReadAllText));
 
     static string[] Names(string text, string pattern, RegexOptions options = RegexOptions.None) =>
