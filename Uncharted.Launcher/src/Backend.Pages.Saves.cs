@@ -51,20 +51,20 @@ public sealed partial class Backend
         if (dir == null) return;
         if (GameBusy) { Toast("Close the game before removing a save.", "info"); return; }
         int n = Saves.GameNumber(g);
-        // Only a save the lists still show can be deleted; its number names the files to remove.
-        string? digits = kind switch
+        // Only a save the lists still show can be deleted; its folder names the files to remove.
+        string? folder = kind switch
         {
-            "game" => Saves.Games(dir, n).FirstOrDefault(s => s.Digit == digit)?.Number,
-            "practice" => Saves.Practice(dir, n).FirstOrDefault(s => s.Digit == digit)?.Number,
-            "undo" => Saves.Undo(dir, n)?.Number,
+            "game" => Saves.Games(dir, n).FirstOrDefault(s => s.Digit == digit)?.Folder,
+            "practice" => Saves.Practice(dir, n).FirstOrDefault(s => s.Digit == digit)?.Folder,
+            "undo" => Saves.Undo(dir, n)?.Folder,
             _ => null,
         };
-        if (digits == null) return;
+        if (folder == null) return;
         try
         {
             if (kind is "game" or "undo" && digit == Saves.ActiveDigit(dir, n))
                 Saves.CancelRequest(dir, n);            // do not resend a save being removed
-            Saves.DeleteSaveParts(dir, digits);
+            Saves.DeleteSaveParts(dir, folder);
             SendSaves(g);
             Toast(kind == "undo" ? "The copy before the last checkpoint load is removed."
                 : kind == "practice" ? "The practice save is removed." : "The save is removed.", "gold");

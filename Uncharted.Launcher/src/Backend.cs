@@ -12,7 +12,7 @@ namespace Uncharted.Launcher;
 ///
 /// Talking to the page or the window is the host's business (IHost), and so is picking
 /// files: everything that can be tried without either one lives in Uncharted.Logic.
-/// Page commands: -> Backend.Play.cs, Backend.Versions.cs, Backend.Pages.cs,
+/// Page commands: -> Backend.Play.cs, Backend.Versions.cs, Backend.Extras.cs,
 /// Backend.Pages.Saves.cs
 public sealed partial class Backend
 {

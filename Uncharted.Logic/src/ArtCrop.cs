@@ -14,9 +14,9 @@ public static class ArtCrop
         // 0.1235. A missing or non-object crop gives zoom 1 with x and y at 0.5.
         return new JsonObject
         {
-            ["zoom"] = Math.Round(Math.Clamp(dw(o?["zoom"], 1.0), 1, 3), 4),
-            ["x"]    = Math.Round(Math.Clamp(dw(o?["x"], 0.5), 0, 1), 4),
-            ["y"]    = Math.Round(Math.Clamp(dw(o?["y"], 0.5), 0, 1), 4)
+            ["zoom"] = Math.Round(Math.Clamp(Number(o?["zoom"], 1.0), 1, 3), 4),
+            ["x"]    = Math.Round(Math.Clamp(Number(o?["x"], 0.5), 0, 1), 4),
+            ["y"]    = Math.Round(Math.Clamp(Number(o?["y"], 0.5), 0, 1), 4)
         };
     }
 
@@ -46,7 +46,7 @@ public static class ArtCrop
 
     /// <summary>The shared JSON-number rule for the crop: a finite JSON number or a string that reads as one, else the default.
     /// Nulls, non-finite numbers, arrays and objects read as the default, never a guessed number.</summary>
-    internal static double dw(JsonNode? n, double def)
+    internal static double Number(JsonNode? n, double def)
     {
         // A typed number is tried first, then the value's text is parsed. The finiteness checks
         // keep NaN and infinity out, since Math.Clamp would pass NaN through.

@@ -28,8 +28,8 @@ public static class GameMusic {
     /// <summary>
     /// Null when the menu theme is missing, which lets Source fall through to the jingle.
     /// </summary>
-    public static string File_(string gameDir) {
-        return System.IO.File.Exists(System.IO.Path.Combine(gameDir, "u1data", "build", "main", "sound1", "music", MenuTheme)) ? System.IO.Path.Combine(gameDir, "u1data", "build", "main", "sound1", "music", MenuTheme) : null;
+    public static string MenuThemeFile(string gameDir) {
+        return File.Exists(Path.Combine(gameDir, "u1data", "build", "main", "sound1", "music", MenuTheme)) ? Path.Combine(gameDir, "u1data", "build", "main", "sound1", "music", MenuTheme) : null;
     }
 
     /// The menu jingle: a standard WAVE_FORMAT_EXTENSIBLE RIFF with an ATRAC9 block.
@@ -38,17 +38,17 @@ public static class GameMusic {
     }
 
     /// The menu theme from the first theme folder holding it, else the first own folder's jingle.
-    public static string Source(System.Collections.Generic.IEnumerable<string> themeFolders, System.Collections.Generic.IEnumerable<string> ownFolders) {
+    public static string Source(IEnumerable<string> themeFolders, IEnumerable<string> ownFolders) {
         // Empty folder entries are skipped. Any theme folder's menu theme wins over every own
         // folder's jingle, and null comes back when neither exists.
-        return System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(themeFolders, f => f.Length > 0), File_), p => p is not null) ?? System.Linq.Enumerable.FirstOrDefault(System.Linq.Enumerable.Select(System.Linq.Enumerable.Where(ownFolders, f => f.Length > 0), Snd0), p => p is not null);
+        return themeFolders.Where(f => f.Length > 0).Select(MenuThemeFile).FirstOrDefault(p => p is not null) ?? ownFolders.Where(f => f.Length > 0).Select(Snd0).FirstOrDefault(p => p is not null);
     }
 
     /// The music as a WAV in the cache folder, decoded once per game file (checked against a tiny
     /// key file), every later launch reading the decoded WAV straight away. Null when the
     /// game's own file is missing.
     public static string MenuWav(string gameDir, string cacheDir) {
-        string src = File_(gameDir);
+        string src = MenuThemeFile(gameDir);
         return src is null ? null : WavFrom(src, cacheDir);
     }
 

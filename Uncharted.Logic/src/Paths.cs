@@ -35,21 +35,21 @@ public sealed class Paths
         AppDataConfigFile = Path.Combine(appDataBase, "uncharted-launcher", "settings.json");
         // Chosen once here; a portable file made later is not picked up unless ConfigFile is set.
         ConfigFile = File.Exists(PortableFile) ? PortableFile : AppDataConfigFile;
-        Environment_ = env;
+        Env = env;
         // The game file index is kept in the shaders folder.
         GameFiles.IndexDir = ShadersDir;
     }
 
-    // The environment variables this launcher goes by - or the Windows environment when none were
+    // The environment variables this launcher goes by - or the process environment when none were
     // given.
-    public IDictionary<string, string>? Environment_ { get; }
+    public IDictionary<string, string>? Env { get; }
 
     /// <summary>
     /// Looks in the given dictionary when there is one, otherwise in the process environment.
     /// </summary>
-    public string? GetEnv(string name) => Environment_ is null
+    public string? GetEnv(string name) => Env is null
         ? Environment.GetEnvironmentVariable(name)
-        : (Environment_.TryGetValue(name, out var v) ? v : null);
+        : (Env.TryGetValue(name, out var v) ? v : null);
 
     /// <summary>
     /// Read on every access; an empty BB_CONFIG falls back to bbport.ini in the data folder.

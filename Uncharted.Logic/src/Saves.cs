@@ -6,9 +6,9 @@ namespace Uncharted.Logic;
 
 /// <summary>
 /// When defaults to DateTime.MinValue; equality compares Checkpoint by value.
-/// Number is the folder the save was read from, the one a delete removes.
+/// Folder is the folder the save was read from, the one a delete removes.
 /// </summary>
-public sealed record GameSave(int Digit, bool Playing, Checkpoint Checkpoint, string Date, string Picture, bool New = false, DateTime When = default, string Number = "");
+public sealed record GameSave(int Digit, bool Playing, Checkpoint Checkpoint, string Date, string Picture, bool New = false, DateTime When = default, string Folder = "");
 
 public sealed record Checkpoint(uint Task, bool Known, int Row, int Number, int Chapter, string ChapterTitle, string Name);
 
@@ -575,12 +575,12 @@ public static class Saves
         return bin;
     }
 
-    /// Deletes a listed save for good: its folder (GameSave.Number) and ".sce_sys" sibling, and
+    /// Deletes a listed save for good: its folder (GameSave.Folder) and ".sce_sys" sibling, and
     /// for the Undo copy the name.txt and saved.txt beside it. Only this release's saves and
     /// their backups can be reached.
-    public static void DeleteSaveParts(string savedata, string number)
+    public static void DeleteSaveParts(string savedata, string folder)
     {
-        string full = Path.GetFullPath(number);
+        string full = Path.GetFullPath(folder);
         if (!new[] { savedata, savedata + ".backups" }.Any(root => full.StartsWith(Path.GetFullPath(root) + Path.DirectorySeparatorChar)))
             throw new IOException("That save is not in this game's saves folder.");
         Directory.Delete(full, true);

@@ -224,14 +224,14 @@ public static partial class Versions
     /// folder and put the release in its place, retrying while files are in use; a
     /// failure shows its message. Either way the application is started again. Returns
     /// 0 when the version was changed, else 1. <paramref name="message"/>,
-    /// <paramref name="start"/>, <paramref name="waitPid_"/> and <paramref name="sleep"/>
+    /// <paramref name="start"/>, <paramref name="waitForExit"/> and <paramref name="sleep"/>
     /// stand in for the window, starting a process, waiting and the wall-clock in tests.
     public static int SwitchVersion(string target, string source, string version, int waitPid,
-        Action<string> message, Action<string> start, Action<int> waitPid_, Action<int>? sleep = null)
+        Action<string> message, Action<string> start, Action<int> waitForExit, Action<int>? sleep = null)
     {
         sleep ??= Thread.Sleep;
         // Nothing is touched until the process that started this one has ended.
-        waitPid_(waitPid); // let the driving process go before its folder (or the file locks) are touched
+        waitForExit(waitPid); // let the driving process go before its folder (or the file locks) are touched
         // Checked before staging, so nothing is copied while a stopped switch is unrepaired.
         if (SwitchStuck(target))
         {

@@ -121,14 +121,14 @@ public static partial class Versions
     /// reported as SwitchIncompleteException.
     public static void SwitchFiles(string target, string source, string backup)
     {
-        Comparer<string> Order(bool leavingList) => Comparer<string>.Create((a, l) =>
+        Comparer<string> Order(bool leavingList) => Comparer<string>.Create((a, b) =>
         {
             var pa = MoveRank(a, leavingList);
-            var pl = MoveRank(l, leavingList);
-            if (pa != pl) return pa.CompareTo(pl);
+            var pb = MoveRank(b, leavingList);
+            if (pa != pb) return pa.CompareTo(pb);
             // Equal ranks fall back to ordinal order, so the same folders always give the same
             // order as recorded in the journal.
-            return string.CompareOrdinal(a, l);
+            return string.CompareOrdinal(a, b);
         });
         if (SwitchStuck(target))
             throw new IOException(StuckText);

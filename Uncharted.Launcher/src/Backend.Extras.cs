@@ -247,7 +247,7 @@ public sealed partial class Backend
         string folder;
         lock (gate) folder = GameFiles.GameFolder(ls.S, "u1");
         // No first-game folder or no music file: the page hears that there is none.
-        if (folder.Length == 0 || GameMusic.File_(folder) == null)
+        if (folder.Length == 0 || GameMusic.MenuThemeFile(folder) == null)
         {
             Send(new JsonObject { ["t"] = "music", ["none"] = true });
             return;
