@@ -284,7 +284,7 @@ public sealed partial class Backend
         if (closed) return null;
         AppendLog($"\n— the game exited (code {code}) —\n");
         var exit = w.ExitStatus(code, stopping, out bool crashed);
-        Status(exit?.Item1, exit?.Item2 ?? "muted");
+        Status(exit?.text, exit?.tone ?? "muted");
         if (benchCode is int failed)
         {
             crashed = false;

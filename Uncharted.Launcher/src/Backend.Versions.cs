@@ -74,7 +74,7 @@ public sealed partial class Backend
                 ? Versions.ReleaseChoices(releases, tests, null, null).FirstOrDefault(c => c.Name == name)
                 : null;
             string? backup = Versions.VersionBackups(paths.VersionsDir)
-                .FirstOrDefault(b => Versions.ReleaseName(b.Item2) == name).Item2;
+                .FirstOrDefault(b => Versions.ReleaseName(b.Path) == name).Path;
             if (choice == null && backup == null) return;
             AskChange(name, choice?.Url, choice?.Page, backup);
         });
@@ -87,7 +87,7 @@ public sealed partial class Backend
             if (id == "no") return;
             if (id == "log") { Go("log"); return; }
             var (backupVersion, backupPath) = Versions.VersionBackups(paths.VersionsDir)
-                .FirstOrDefault(x => string.Equals(x.Item2, path, StringComparison.OrdinalIgnoreCase));
+                .FirstOrDefault(x => string.Equals(x.Path, path, StringComparison.OrdinalIgnoreCase));
             if (backupPath == null) return;
             // "yes" comes from the rollback question and changes at once. Anything else is a click
             // on the kept list and asks first.
@@ -309,7 +309,7 @@ public sealed partial class Backend
         // The installed version and its own backup folder are left out; at most KeepBackups are
         // listed.
         foreach (var (v, path) in Versions.VersionBackups(paths.VersionsDir)
-            .Where(b => b.Item1 != installed && b.Item1 != Versions.BackupFolderName(installed))
+            .Where(b => b.Version != installed && b.Version != Versions.BackupFolderName(installed))
             .Take(Versions.KeepBackups))
             kept.Add(new JsonObject { ["version"] = v, ["path"] = path });
         // Removable also when the folder holds files that are not listed as backups.
@@ -387,7 +387,7 @@ public sealed partial class Backend
         // The first backup that is not the installed version or its own backup folder, as the
         // kept list leaves them out. Frozen builds only.
         var (before, path) = Versions.VersionBackups(paths.VersionsDir)
-            .FirstOrDefault(x => x.Item1 != Installed && x.Item1 != Versions.BackupFolderName(Installed));
+            .FirstOrDefault(x => x.Version != Installed && x.Version != Versions.BackupFolderName(Installed));
         if (path == null || !paths.Frozen) return;
         Ask("The game didn't start", $"Version {Installed} stopped before the game ran. Go back to {before}, " +
             "the version you used before? Your saves and settings stay as they are.", "versions.back",

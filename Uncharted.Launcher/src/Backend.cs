@@ -478,12 +478,12 @@ public sealed partial class Backend
             ["prepStatus"] = PrepStatus(s, start),
             ["vram"] = vramMib,
             ["display"] = display is { } shown
-                ? new JsonObject { ["w"] = shown.Item1, ["h"] = shown.Item2, ["hz"] = shown.Item3 }
+                ? new JsonObject { ["w"] = shown.Width, ["h"] = shown.Height, ["hz"] = shown.Hz }
                 : null,
             ["chain"] = Chain(store, display),
             ["vramNote"] = VramNote(store, display),
             ["fsres"] = new JsonArray(RenderSizes.FullscreenResolutions(SystemInfo.DisplayModes(),
-                    display is { } full ? (full.Item1, full.Item2) : null)
+                    display is { } full ? (full.Width, full.Height) : null)
                 .Select(x => (JsonNode?)x).ToArray()),
             ["aa"] = new JsonArray(Upscalers.AvailableModes(paths).Select(x => (JsonNode?)x).ToArray()),
             ["fsr4"] = Upscalers.Fsr4Status(paths),
@@ -515,8 +515,8 @@ public sealed partial class Backend
         if (info == null) return "Choose the game folder (the one with eboot.bin) on the Game page.";
         // Same rule as BuildState: with no folder chosen, no game is listed as missing.
         bool unset = !Tables.GameKeys.Any(k => GameFiles.GameFolder(s, k).Length > 0);
-        var missing = Tables.Games.Where(g => !unset && !GameFiles.Available(s, g.Item1))
-            .Select(g => g.Item2).ToList();
+        var missing = Tables.Games.Where(g => !unset && !GameFiles.Available(s, g.Key))
+            .Select(g => g.Title).ToList();
         string text = $"{info.Title} · {info.Id} · version {info.Version}";
         if (missing.Count > 0) text += "\nNot in this folder: " + string.Join(", ", missing);
         if (GameFiles.UnsupportedVersion(s, start).Length > 0)
@@ -555,35 +555,35 @@ public sealed partial class Backend
     }
 
     /// The sizes from the game's render to the screen, as the page shows them.
-    JsonObject Chain(Dictionary<string, string> store, (int, int, int)? display)
+    JsonObject Chain(Dictionary<string, string> store, (int Width, int Height, int Hz)? display)
     {
         var output = RenderSizes.OutputSize(store, display);
         var sizes = RenderSizes.Compute(store.GetValueOrDefault("render_resolution"), output,
             () => vramMib > 0 && vramMib < 7168,
             RenderSizes.RenderHeightAlign(Environment.GetEnvironmentVariable("BB_RENDER_HEIGHT_ALIGN")));
         static string Times(string t) => t.Replace("x", " × ");
-        string outputText = $"{output.Item1}x{output.Item2}";
+        string outputText = $"{output.Width}x{output.Height}";
         // No computed sizes means the game's own 1920 × 1080 render.
         string baseText = sizes is { } z
-            ? Times(z.Item1) + (z.Item2 != z.Item1 ? " → " + Times(z.Item2) : "")
+            ? Times(z.Internal) + (z.Record != z.Internal ? " → " + Times(z.Record) : "")
             : "1920 × 1080 (the game's own) → " + Times(outputText);
         bool fullscreen = store.GetValueOrDefault("fullscreen") == "1";
         // A screen step is added only in fullscreen when the output differs from the display.
-        string? scaled = fullscreen && display is { } d && (output.Item1 != d.Item1 || output.Item2 != d.Item2)
-            ? $"screen {d.Item1} × {d.Item2} (scaled)" : null;
+        string? scaled = fullscreen && display is { } d && (output.Width != d.Width || output.Height != d.Height)
+            ? $"screen {d.Width} × {d.Height} (scaled)" : null;
         return new JsonObject
         {
             ["text"] = baseText + (scaled != null ? " → " + scaled : ""),
             ["base"] = baseText,
             ["scaledScreen"] = scaled,
-            ["render"] = sizes?.Item1 ?? "1920x1080",
-            ["output"] = sizes?.Item2 ?? outputText,
-            ["screen"] = fullscreen && display is { } screen ? $"{screen.Item1}x{screen.Item2}" : outputText,
-            ["fullscreenScreen"] = display is { } full ? $"{full.Item1} × {full.Item2}" : null,
+            ["render"] = sizes?.Internal ?? "1920x1080",
+            ["output"] = sizes?.Record ?? outputText,
+            ["screen"] = fullscreen && display is { } screen ? $"{screen.Width}x{screen.Height}" : outputText,
+            ["fullscreenScreen"] = display is { } full ? $"{full.Width} × {full.Height}" : null,
         };
     }
 
-    string VramNote(Dictionary<string, string> store, (int, int, int)? display)
+    string VramNote(Dictionary<string, string> store, (int Width, int Height, int Hz)? display)
     {
         // Unknown size or 7168 MiB and more: no note.
         if (vramMib <= 0 || vramMib >= 7168) return "";
@@ -593,8 +593,8 @@ public sealed partial class Backend
         int width = 1920, height = 1080;
         if (sizes is { } r)
         {
-            // Item1 is "WxH", for example "2560x1440".
-            string[] wh = r.Item1.Split('x');
+            // Internal is "WxH", for example "2560x1440".
+            string[] wh = r.Internal.Split('x');
             width = int.Parse(wh[0]);
             height = int.Parse(wh[1]);
         }
@@ -765,7 +765,7 @@ public sealed partial class Backend
                 ls.S["notes_seen"] = version;   // marked as seen even when there is nothing to show
                 ls.SaveQuiet();
                 var fresh = Notes.Read(paths, 1)
-                    .Where(n => Py.CompareTuples(Py.VersionTuple(n.Item1), Py.VersionTuple(version)) == 0).ToList();
+                    .Where(n => Py.CompareTuples(Py.VersionTuple(n.Version), Py.VersionTuple(version)) == 0).ToList();
                 if (fresh.Count > 0) SendNotes(fresh, afterUpdate: true);
             }
         }

@@ -49,7 +49,7 @@ internal static class Headless
             try { cfg.Save(); } catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }
             s["start"] = start;
         }
-        var logPath = GameEnv.LogLocation(p, s).Item1;
+        var logPath = GameEnv.LogLocation(p, s).Dir;
         using var log = GameEnv.OpenRunLog(logPath);
         GameEnv.WriteLogText(log, GameEnv.LogHeader(p, s, PortVersion(p)));
         var env = GameEnv.Build(p, s, null, 0);

@@ -136,7 +136,7 @@ public static class GameEnv
         if (info is not null)
         {
             string code = GameFiles.GameCode(s, start);
-            string shader = Shaders.List(p, start) is { } list ? GameFiles.ShaderLocations(list.Item1, s, start) : null;
+            string shader = Shaders.List(p, start) is { } list ? GameFiles.ShaderLocations(list.Ship, s, start) : null;
             gameLine = "Game: " + info.Id + " version " + info.Version;
             // An empty code means unknown and shows the executable and its hash; null adds
             // nothing.

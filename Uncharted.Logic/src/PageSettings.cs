@@ -21,7 +21,7 @@ public static class PageSettings
         "pad_vibration",
     };
 
-    private static readonly Dictionary<string, (double, double)> Numbers = new()
+    private static readonly Dictionary<string, (double Min, double Max)> Numbers = new()
     {
         ["mouse_sensitivity"] = (0.1, 10), ["mouse_aim_sensitivity"] = (0.25, 4),
         ["mouse_vertical"] = (0.25, 4), ["mouse_camera_vertical"] = (0.25, 8),
@@ -67,11 +67,11 @@ public static class PageSettings
                     : double.NaN;
             }
             // Both ends are included; walk_speed takes 50 through 100.
-            if (n >= range.Item1 && n <= range.Item2)
+            if (n >= range.Min && n <= range.Max)
             {
                 return true;
             }
-            why = $"not a number from {range.Item1} to {range.Item2}";
+            why = $"not a number from {range.Min} to {range.Max}";
         }
         else if (Folders.Contains(key))
         {

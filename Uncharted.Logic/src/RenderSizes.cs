@@ -69,14 +69,14 @@ public static class RenderSizes
         (List<(int Width, int Height)> modes, (int Width, int Height)? desktop)
     {
         // Every entry after the first must parse as "WxH"; ParseSize(...)!.Value throws otherwise.
-        var all = Store.ByKey["fullscreen_resolution"].Values.Select(v => v.Item1).ToList();
+        var all = Store.ByKey["fullscreen_resolution"].Values.Select(v => v.Value).ToList();
         // The first entry stays first; the rest by width, then height,
         // then their place in the table.
-        var wanted = all.Skip(1).Select((v, i) => (v, i)).Select(e => (e.v, ParseSize(e.v)!.Value, e.i)).ToList();
+        var wanted = all.Skip(1).Select((v, i) => (v, i)).Select(e => (e.v, Size: ParseSize(e.v)!.Value, e.i)).ToList();
         // With no desktop known, nothing is removed.
         if (desktop is { } limit)
-            wanted.RemoveAll(x => x.Item2.X > limit.Width || x.Item2.Y > limit.Height);
-        wanted = wanted.OrderBy(x => x.Item2.X).ThenBy(x => x.Item2.Y).ThenBy(x => x.i).ToList();
+            wanted.RemoveAll(x => x.Size.X > limit.Width || x.Size.Y > limit.Height);
+        wanted = wanted.OrderBy(x => x.Size.X).ThenBy(x => x.Size.Y).ThenBy(x => x.i).ToList();
         return new[] { all[0] }.Concat(wanted.Select(x => x.v)).ToList();
     }
 

@@ -27,7 +27,7 @@ public static class Report
             File.Delete(zipPath);  // made in the same minute: replaced
         using var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create);
 
-        var logs = GameEnv.LogLocation(p, s).Item1;
+        var logs = GameEnv.LogLocation(p, s).Dir;
         // The newest log, then up to four older ones. AddEntry skips any that are missing.
         AddEntry(Path.Combine(logs, "last_run.log"), "last_run.log", null, zip);
         for (int i = 1; i < 5; i++)
@@ -80,7 +80,7 @@ public static class Report
             : "Crash dump: none");
         info.AppendLine($"Windows: {Environment.OSVersion.VersionString}, {Environment.ProcessorCount} CPU threads, {(Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit")}");
         if (SystemInfo.DisplayMode() is { } mode)
-            info.AppendLine($"Main display: {mode.Item1} x {mode.Item2} at {mode.Item3} Hz");
+            info.AppendLine($"Main display: {mode.Width} x {mode.Height} at {mode.Hz} Hz");
         var card = vramMib > 0 ? $"Graphics card memory: {vramMib} MiB"
                                : "Graphics card memory: not known (integrated or not detected)";
         info.AppendLine(card);

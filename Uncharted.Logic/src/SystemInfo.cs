@@ -9,7 +9,7 @@ namespace Uncharted.Logic;
 public static class SystemInfo
 {
     /// <summary>The main display's current mode (width, height, refresh rate); null when it cannot be read.</summary>
-    public static (int, int, int)? DisplayMode() =>
+    public static (int Width, int Height, int Hz)? DisplayMode() =>
         ParseXrandr(Xrandr()).FirstOrDefault(m => m.Current) is { Current: true } m ? (m.Width, m.Height, m.Hz) : null;
 
     /// <summary>The main display's modes; empty when they are not known.</summary>

@@ -199,9 +199,9 @@ public static partial class Versions
     }
 
     /// The names per folder, each list sorted ordinally, folders without names left out.
-    internal static Dictionary<string, List<string>> ByFolder(params (string, IEnumerable<string>)[] parts) =>
-        parts.Select(p => (p.Item1, p.Item2.OrderBy(x => x, StringComparer.Ordinal).ToList()))
-             .Where(p => p.Item2.Count > 0).ToDictionary(p => p.Item1, p => p.Item2);
+    internal static Dictionary<string, List<string>> ByFolder(params (string Folder, IEnumerable<string> Names)[] parts) =>
+        parts.Select(p => (p.Folder, Names: p.Names.OrderBy(x => x, StringComparer.Ordinal).ToList()))
+             .Where(p => p.Names.Count > 0).ToDictionary(p => p.Folder, p => p.Names);
 
     /// Whether a file or folder is there.
     internal static bool PathExists(string p) => File.Exists(p) || Directory.Exists(p);
