@@ -6,9 +6,6 @@ namespace Uncharted.Launcher;
 /// The port's versions: the list of releases, kept backups, changing version and updates.
 public sealed partial class Backend
 {
-    const string StuckNote = "A version change that stopped halfway has not been undone yet: the versions " +
-        "folder holds files of the version you had. Close what may hold them and try the undo again.";
-
     /// <summary>
     /// Loaded once per session; null until the first load succeeds.
     /// </summary>
@@ -107,7 +104,7 @@ public sealed partial class Backend
             // A half-done change still has files in the versions folder, so removal is refused.
             if (Versions.SwitchStuck(installation))
             {
-                SendVersions((StuckNote, "error"));
+                SendVersions((Versions.StuckText, "error"));
                 return;
             }
             if (updating || (string?)m["id"] == "no" || RefusePlayerFolders(new[] { paths.VersionsDir })) return;
@@ -182,7 +179,7 @@ public sealed partial class Backend
         if (updating) return;
         if (Versions.SwitchStuck(installation))
         {
-            SendVersions((StuckNote, "error"));
+            SendVersions((Versions.StuckText, "error"));
             return;
         }
         // Builds that are not frozen cannot change version themselves, so the release page opens.
@@ -226,7 +223,7 @@ public sealed partial class Backend
             return;
         if (Versions.SwitchStuck(installation))
         {
-            SendVersions((StuckNote, "error"));
+            SendVersions((Versions.StuckText, "error"));
             return;
         }
         if (!ClaimUpdate()) return;
@@ -325,7 +322,7 @@ public sealed partial class Backend
             ["kept"] = kept,
             ["removable"] = removable && !stuck,
             ["mb"] = removable ? backupsMb : null,
-            ["note"] = note?.text ?? (stuck ? StuckNote : null),
+            ["note"] = note?.text ?? (stuck ? Versions.StuckText : null),
             ["kind"] = note?.kind ?? (stuck ? "error" : null),
             ["updating"] = updating,
             ["stuck"] = stuck,

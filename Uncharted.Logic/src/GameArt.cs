@@ -107,7 +107,7 @@ public static partial class GameArt
         var pakInfo = new FileInfo(pak);
         // A changed pack size or write time changes the stamp and forces every cover to be
         // rebuilt.
-        string stamp = $"1|{pakInfo.Length}|{pakInfo.LastWriteTimeUtc.Ticks}";
+        string stamp = $"{Version}|{pakInfo.Length}|{pakInfo.LastWriteTimeUtc.Ticks}";
         string stampFile = Path.Combine(cacheDir, "covers.key");
         Dictionary<string, string> outFiles = Tables.GameKeys.ToDictionary(g => g, g => Path.Combine(cacheDir, "cover_" + g + ".png"));
         try

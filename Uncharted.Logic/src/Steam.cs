@@ -147,7 +147,7 @@ public static class Steam
         if (data.Length != 0 && !File.Exists(vdfPath + ".bak"))
             File.WriteAllBytes(vdfPath + ".bak", data);
         Directory.CreateDirectory(Path.GetDirectoryName(vdfPath)!);   // fresh SteamID folder with no shortcuts.vdf yet
-        var dest = vdfPath + ".launcher.tmp";
+        var dest = vdfPath + Store.TempSuffix;
         using (var fs = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None))
         {
             // Dump leaves the root map open, hence the trailing END. Flush(true) reaches the disk

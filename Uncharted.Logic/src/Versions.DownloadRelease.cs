@@ -8,7 +8,7 @@ namespace Uncharted.Logic;
 public static partial class Versions
 {
     /// The address the port's release downloads on GitHub start with, made from the
-    /// releases page in Data/launcher.json: a download link is only followed when it
+    /// releases page in launcher_tables.json: a download link is only followed when it
     /// starts with it.
     public static string ReleaseDownloads
     {

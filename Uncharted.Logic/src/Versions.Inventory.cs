@@ -90,7 +90,7 @@ public static partial class Versions
     /// </summary>
     private static string Norm(string p) => Path.GetFullPath(p).TrimEnd('\\', '/').ToLowerInvariant();
 
-    /// The player-choosable folders (Data/launcher.json "player_folders") given in the
+    /// The player-choosable folders (launcher_tables.json "player_folders") given in the
     /// settings that lie inside one of the given roots, with each path spelled as the
     /// settings gave it. An empty path counts as in none of the roots.
     public static List<string> FoldersInside(JsonObject settings, IEnumerable<string> roots)

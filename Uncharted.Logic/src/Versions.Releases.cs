@@ -64,7 +64,7 @@ public static partial class Versions
                 continue;
             // "v2.1.0" and "V2.1.0" both become "2.1.0". An empty tag stays empty.
             var name = tag.Length > 0 && (tag[0] == 'v' || tag[0] == 'V') ? tag[1..] : tag;
-            // A missing or empty html_url falls back to the releases page from launcher.json.
+            // A missing or empty html_url falls back to the releases page from launcher_tables.json.
             chosen.Add(new ReleaseChoice(name, zip, Str(rel["html_url"]) is { Length: > 0 } u ? u : fallbackPage, pre));
         }
         // By number descending, the final stable one before the test build, and a tie

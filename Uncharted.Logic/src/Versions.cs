@@ -48,7 +48,7 @@ public static partial class Versions
         http.DefaultRequestHeaders.UserAgent.ParseAdd("uncharted-launcher");
     }
 
-    // The lists live in Data/launcher.json.
+    // The lists live in launcher_tables.json.
     /// The files a version can bring to one installation.
     public static List<string> ProgramFiles => Tables.Strings("program_files");
     /// A release's top-level names that are the installation's, not its program: what
@@ -59,15 +59,15 @@ public static partial class Versions
     /// before the installation is touched.
     public static List<string> WholeRelease => Tables.Strings("whole_release");
 
-    /// The file in a port that names its release (launcher.json "release_file").
+    /// The file in a port that names its release (launcher_tables.json "release_file").
     public static string ReleaseFile => (string)Tables.Launcher["release_file"]!;
     /// The lowest release the switcher can install by file replacement
-    /// (launcher.json "oldest_switch_version").
+    /// (launcher_tables.json "oldest_switch_version").
     public static List<long> OldestSwitch => Tables.Launcher["oldest_switch_version"]!.AsArray()
         .Select(n => (long)n!).ToList();
-    /// The lowest release the switcher can install at all (launcher.json "first_switch_version").
+    /// The lowest release the switcher can install at all (launcher_tables.json "first_switch_version").
     public static List<long> FirstSwitch => Tables.Launcher["first_switch_version"]!.AsArray()
         .Select(n => (long)n!).ToList();
-    /// Older version folders a switch keeps beside the new one (launcher.json "keep_backups").
+    /// Older version folders a switch keeps beside the new one (launcher_tables.json "keep_backups").
     public static int KeepBackups => (int)Tables.Launcher["keep_backups"]!;
 }
