@@ -32,9 +32,9 @@ public sealed partial class Backend
     On("checkpoints.play", m =>
     {
         // Practice mode straight into the chosen checkpoint.
-        string g = Game(m); int n = Uncharted.Logic.Saves.GameNumber(g);
+        string g = Game(m); int n = Saves.GameNumber(g);
         if (GameBusy) { Toast("Close the game first.", "info"); return; }
-        var cp = Uncharted.Logic.Saves.Checkpoints(n)
+        var cp = Saves.Checkpoints(n)
             .FirstOrDefault(x => x.Task == (uint)((long?)m["task"] ?? -1));
         if (cp == null) { Toast("That checkpoint is not in this game's list.", "error"); return; }
         // The task goes as eight hex digits, so 0x1a2b becomes "00001a2b".

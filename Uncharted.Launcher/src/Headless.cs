@@ -55,13 +55,13 @@ internal static class Headless
         var env = GameEnv.Build(p, s, null, 0);
         using var run = GameRun.Start(p, env);
         var done = new ManualResetEventSlim(); var code = 0;
-        // Log writes are locked so two lines never interleave in the file.
-        var writeGate = log;                 // lines arrive on the reader threads
+        // Log writes are locked so two lines never interleave in the file: lines arrive on the
+        // reader threads.
         run.OnLine += line =>
         {
             // Progress lines stay out of the log.
             if (!line.StartsWith("PREP "))
-                lock (writeGate) GameEnv.WriteLogText(log, line);
+                lock (log) GameEnv.WriteLogText(log, line);
             // A missing or closed console must not stop the run.
             try { Console.Out.Write(line); } catch { }
         };

@@ -34,7 +34,7 @@ public static class GameMusic {
 
     /// The menu jingle: a standard WAVE_FORMAT_EXTENSIBLE RIFF with an ATRAC9 block.
     public static string Snd0(string gameDir) {
-        return System.IO.File.Exists(System.IO.Path.Combine(gameDir, "sce_sys", "snd0.at9")) ? System.IO.Path.Combine(gameDir, "sce_sys", "snd0.at9") : null;
+        return File.Exists(Path.Combine(gameDir, "sce_sys", "snd0.at9")) ? Path.Combine(gameDir, "sce_sys", "snd0.at9") : null;
     }
 
     /// The menu theme from the first theme folder holding it, else the first own folder's jingle.
@@ -57,21 +57,21 @@ public static class GameMusic {
         // Version, full path, length and write time: a change to any of them makes the next launch
         // decode again.
         string key = $"{Version}|{fi.FullName}|{fi.Length}|{fi.LastWriteTimeUtc.Ticks}";
-        string wav = System.IO.Path.Combine(cacheDir, "music_menu.wav");
-        string keyFile = System.IO.Path.Combine(cacheDir, "music.key");
+        string wav = Path.Combine(cacheDir, "music_menu.wav");
+        string keyFile = Path.Combine(cacheDir, "music.key");
         try {
             // A missing or unreadable key file lands in the catch and leads to a fresh decode. A
             // matching key without the WAV decodes too.
-            if (System.IO.File.ReadAllText(keyFile) == key && System.IO.File.Exists(wav)) {
+            if (File.ReadAllText(keyFile) == key && File.Exists(wav)) {
                 return wav;
             }
         } catch {
         }
 
-        System.IO.Directory.CreateDirectory(cacheDir);
+        Directory.CreateDirectory(cacheDir);
         // The WAV is written before the key, so an interruption between the two leaves a stale key
         // and the next launch decodes again.
-        Store.WriteAtomic(wav, Decode(System.IO.File.ReadAllBytes(src)));
+        Store.WriteAtomic(wav, Decode(File.ReadAllBytes(src)));
         Store.WriteAtomic(keyFile, key);
         return wav;
     }
@@ -80,22 +80,22 @@ public static class GameMusic {
     /// sample count): a game .at9 itself, or an XVAG holding ATRAC9, decoded superframe by
     /// superframe with its four config bytes.
     public static byte[] Decode(byte[] x) {
-        if (x.Length >= 12 && System.Text.Encoding.ASCII.GetString(x, 0, 4) == "RIFF" && System.Text.Encoding.ASCII.GetString(x, 8, 4) == "WAVE") {
+        if (x.Length >= 12 && Encoding.ASCII.GetString(x, 0, 4) == "RIFF" && Encoding.ASCII.GetString(x, 8, 4) == "WAVE") {
             return DecodeAt9(x);
         }
 
-        if (x.Length < 64 || System.Text.Encoding.ASCII.GetString(x, 0, 4) != "XVAG") {
-            throw new System.IO.InvalidDataException("not an XVAG stream");
+        if (x.Length < 64 || Encoding.ASCII.GetString(x, 0, 4) != "XVAG") {
+            throw new InvalidDataException("not an XVAG stream");
         }
 
         // inner is the header length. Chunks lie between offset 32 and inner, and the ATRAC9 data
         // runs from inner to the end of the file.
-        int inner = System.BitConverter.ToInt32(x, 4), codec = 0, at9 = -1, rate = 48_000, samples = 0;
+        int inner = BitConverter.ToInt32(x, 4), codec = 0, at9 = -1, rate = 48_000, samples = 0;
         byte[] config = null;
         int p = 32;
         while (p + 8 <= inner) {
-            string tag = System.Text.Encoding.ASCII.GetString(x, p, 4);
-            int len = System.BitConverter.ToInt32(x, p + 4);
+            string tag = Encoding.ASCII.GetString(x, p, 4);
+            int len = BitConverter.ToInt32(x, p + 4);
             // A zero, negative or overrunning chunk length ends the walk; whatever was found so
             // far is kept.
             if (len <= 0 || p + 8 + len > inner) {
@@ -103,13 +103,12 @@ public static class GameMusic {
             }
 
             if (tag == "fmat") {
-                codec = System.BitConverter.ToInt32(x, p + 8);
-                at9 = System.BitConverter.ToInt32(x, p + 12);
-                samples = System.BitConverter.ToInt32(x, p + 16);
-                rate = System.BitConverter.ToInt32(x, p + 28);
+                codec = BitConverter.ToInt32(x, p + 8);
+                at9 = BitConverter.ToInt32(x, p + 12);
+                samples = BitConverter.ToInt32(x, p + 16);
+                rate = BitConverter.ToInt32(x, p + 28);
             } else if (tag == "a9in") {
-                System.BitConverter.ToInt32(x, p + 8);
-                config = System.MemoryExtensions.AsSpan(x, p + 16, 4).ToArray();
+                config = x.AsSpan(p + 16, 4).ToArray();
             }
 
             p += 8 + len;
@@ -117,7 +116,7 @@ public static class GameMusic {
 
         // The ATRAC9 field must read 9 and codec must lie in 1..8.
         if (at9 != 9 || config is null || codec < 1 || codec > 8) {
-            throw new System.IO.InvalidDataException("not an ATRAC9 XVAG");
+            throw new InvalidDataException("not an ATRAC9 XVAG");
         }
 
         return Atrac9(x, inner, x.Length, config, rate, samples);
@@ -130,20 +129,20 @@ public static class GameMusic {
         byte[] config = null;
         int p = 12;
         while (p + 8 <= x.Length) {
-            string tag = System.Text.Encoding.ASCII.GetString(x, p, 4);
-            int len = System.BitConverter.ToInt32(x, p + 4);
+            string tag = Encoding.ASCII.GetString(x, p, 4);
+            int len = BitConverter.ToInt32(x, p + 4);
             // The 8L makes the bounds sum long, so a huge len cannot wrap past the check.
             if (len < 0 || p + 8L + len > x.Length) {
                 break;
             }
 
-            if (tag == "fmt " && len >= 48 && System.BitConverter.ToUInt16(x, p + 8) == 0xFFFE) {
-                rate = System.BitConverter.ToInt32(x, p + 12);
+            if (tag == "fmt " && len >= 48 && BitConverter.ToUInt16(x, p + 8) == 0xFFFE) {
+                rate = BitConverter.ToInt32(x, p + 12);
                 // The four config bytes sit at offset 44 of the fmt body; len >= 48 keeps them
                 // inside the chunk.
-                config = System.MemoryExtensions.AsSpan(x, p + 8 + 44, 4).ToArray();
+                config = x.AsSpan(p + 8 + 44, 4).ToArray();
             } else if (tag == "fact" && len >= 4) {
-                samples = System.BitConverter.ToInt32(x, p + 8);
+                samples = BitConverter.ToInt32(x, p + 8);
             } else if (tag == "data") {
                 data = p + 8;
                 end = p + 8 + len;
@@ -154,7 +153,7 @@ public static class GameMusic {
         }
 
         if (config is null || data < 0) {
-            throw new System.IO.InvalidDataException("not an ATRAC9 .at9");
+            throw new InvalidDataException("not an ATRAC9 .at9");
         }
 
         return Atrac9(x, data, end, config, rate, samples);
@@ -175,12 +174,12 @@ public static class GameMusic {
         List<short> pcm = new(samples > 0 ? samples * 2 : 1 << 20);
         byte[] one = new byte[cfg.SuperframeBytes];
         for (int f = from; f + cfg.SuperframeBytes <= to; f += cfg.SuperframeBytes) {
-            System.Buffer.BlockCopy(x, f, one, 0, one.Length);
+            Buffer.BlockCopy(x, f, one, 0, one.Length);
             try {
                 dec.Decode(one, tmp);
-            } catch (System.Exception) {
+            } catch (Exception) {
                 for (int j = 0; j < ch; j++) {
-                    System.Array.Clear(tmp[j]);
+                    Array.Clear(tmp[j]);
                 }
             }
 
@@ -198,8 +197,8 @@ public static class GameMusic {
                     l = r = tmp[0][i];
                 }
 
-                pcm.Add((short)System.Math.Clamp(l, -32768, 32767));
-                pcm.Add((short)System.Math.Clamp(r, -32768, 32767));
+                pcm.Add((short)Math.Clamp(l, -32768, 32767));
+                pcm.Add((short)Math.Clamp(r, -32768, 32767));
             }
         }
 
@@ -217,8 +216,8 @@ public static class GameMusic {
     /// A 16-bit stereo WAV (44-byte header) plus a smpl chunk with one loop running from the
     /// first frame to the last.
     private static byte[] Wav(List<short> pcm, int rate, int frames) {
-        using System.IO.MemoryStream h = new();
-        System.IO.BinaryWriter w = new(h);
+        using MemoryStream h = new();
+        BinaryWriter w = new(h);
         // smplLen is a 36-byte smpl header plus one 24-byte loop.
         int dataLen = pcm.Count * 2, smplLen = 60;
         w.Write("RIFF"u8);

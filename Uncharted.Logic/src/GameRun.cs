@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace Uncharted.Logic;
 
 /// One run of run.py with its output taken line by line, and its exit code reported at the end.
-public sealed class GameRun : System.IDisposable {
+public sealed class GameRun : IDisposable {
     private readonly WinProcess proc;
 
     public event Action<string>? OnLine;
@@ -28,10 +28,10 @@ public sealed class GameRun : System.IDisposable {
 
         string interp = p.GetEnv("UNCHARTED_PYTHON");
         // An empty UNCHARTED_PYTHON counts as unset.
-        return (interp is not null && interp.Length > 0 ? interp : "python", WinProcess.Quote(System.IO.Path.Combine(p.PortDir, "run.py")));
+        return (interp is not null && interp.Length > 0 ? interp : "python", WinProcess.Quote(Path.Combine(p.PortDir, "run.py")));
     }
 
-    public static GameRun Start(Paths p, System.Collections.Generic.IDictionary<string, string> env, string logFile = null) {
+    public static GameRun Start(Paths p, IDictionary<string, string> env, string logFile = null) {
         (string exe, string args) = Command(p);
         return new(WinProcess.Start(exe, args, p.PortDir, env, logFile));
     }

@@ -192,7 +192,7 @@ public sealed class Rgb
     public byte[] ToPng() => GameArt.Png(Px, W, H);
 
     /// <summary>Image.resize(size) with a triangle filter, widened when shrinking.</summary>
-    public Rgb Resize(int w, int h) => ResizeAxis(this, w, horizontal: true).Let(r => ResizeAxis(r, h, horizontal: false));
+    public Rgb Resize(int w, int h) => ResizeAxis(ResizeAxis(this, w, horizontal: true), h, horizontal: false);
 
     static Rgb ResizeAxis(Rgb src, int size, bool horizontal)
     {
@@ -377,9 +377,4 @@ public sealed class Rgb
             }
         }
     }
-}
-
-static class RgbLet
-{
-    public static T Let<T>(this Rgb r, Func<Rgb, T> f) => f(r);
 }

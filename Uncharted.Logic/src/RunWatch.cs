@@ -34,7 +34,7 @@ public sealed class RunWatch {
         string[] rest = line.TrimEnd('\r', '\n').Split('|', 2);
         // The leading "PREP" word is dropped. What remains is percent, two counts, phase and an
         // optional step count.
-        string[] counts = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Skip(Py.Split(rest[0]), 1));
+        string[] counts = Py.Split(rest[0]).Skip(1).ToArray();
         string file = rest.Length > 1 ? rest[1].Trim() : "";
         // A malformed line is ignored and PrepPercent keeps its last value.
         if (counts.Length < 4 || !int.TryParse(counts[0], out int done) || !int.TryParse(counts[1], out int files) || !int.TryParse(counts[2], out int bytes) || !int.TryParse(counts[3], out int phase)) {

@@ -194,8 +194,7 @@ public static partial class Versions
             // A path that does not exist never counts as the same drive, so the callers take the
             // copy or the refusal path.
             if ((!Directory.Exists(a) && !File.Exists(a)) || (!Directory.Exists(b) && !File.Exists(b))) return false;
-            var ra = Root(a);
-            return ra == Root(b);
+            return Root(a) == Root(b);
         }
         catch { return false; }
     }

@@ -173,12 +173,11 @@ public static partial class Versions
         Directory.CreateDirectory(work);
         var exe = Path.Combine(work, Path.GetFileName(selfExe));
         File.Copy(selfExe, exe, true);
-        var p = Process.Start(new ProcessStartInfo(exe)
+        return Process.Start(new ProcessStartInfo(exe)
         {
             ArgumentList = { "--switch-version", portDir, source, installed, pid.ToString() },
             WorkingDirectory = work, UseShellExecute = false, CreateNoWindow = true,
         })!;
-        return p;
     }
 
     /// Starts the downloaded copy inside its own folder with --install-update for this

@@ -152,7 +152,7 @@ public sealed class LinuxHost : IHost
 		Message?.Invoke(json, paths.ToArray());
 	}
 
-	static readonly System.Text.RegularExpressions.Regex FilePath = new("\"file://([^\"]+)\"");
+	static readonly Regex FilePath = new("\"file://([^\"]+)\"");
 
 	public void Run()
 	{
