@@ -26,14 +26,14 @@ public sealed class Atrac9Decoder
         if (config.Length != 4 || config[0] != 0xFE)
             throw new InvalidDataException("not an ATRAC9 config");
         uint bits = (uint)(config[1] << 16 | config[2] << 8 | config[3]);
-        int rate = (int)(bits >> 20), channels = (int)(bits >> 17) & 7;
+        int rate = (int)(bits >> 20), channelConfig = (int)(bits >> 17) & 7;
         int frameBytes = (int)(bits >> 5 & 0x7FF) + 1, superframe = (int)(bits >> 3) & 3;
-        if ((bits >> 16 & 1) != 0 || channels >= Channels.Length)
+        if ((bits >> 16 & 1) != 0 || channelConfig >= Channels.Length)
             throw new InvalidDataException("bad ATRAC9 config");
         Config = new Atrac9Config
         {
             SuperframeSamples = (1 << FramePower[rate]) << superframe,
-            ChannelCount = Channels[channels],
+            ChannelCount = Channels[channelConfig],
             SuperframeBytes = frameBytes << superframe,
         };
     }
