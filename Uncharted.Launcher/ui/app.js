@@ -35,7 +35,7 @@ window.onerror = (msg, src, line) => send({ t: 'log', s: `page error: ${msg} (${
 // What the backend last said. S is the state; the others are its answers, kept so a page can be
 // drawn again when the state changes under it.
 let schema = null, S = null, run = null, crash = null, upd = null, ctl = null, fsr4 = null;
-let ver = null, hist = null, bn = {}, musicAsked = false, capturing = null;
+let ver = null, hist = null, benchNow = {}, musicAsked = false, capturing = null;
 const sv = { game: null, view: 'saves', saves: null, checkpoints: null, trophies: null };
 let logLines = [];
 
@@ -383,7 +383,7 @@ function trophyList(m) {
 
 // A new run clears what the last one showed.
 function benchRun(quick) {
-  bn = {};
+  benchNow = {};
   if (hist) hist.latest = null;
   cmd('bench', { quick });
 }
@@ -391,15 +391,15 @@ function benchRun(quick) {
 function bench() {
   fill('#benchrow', btn('Run the benchmark', () => benchRun(false), { class: 'main', disabled: S.running }),
     btn('Quick speed check', () => benchRun(true), { disabled: S.running }));
-  const f = bn.failed, d = bn.done, l = hist && hist.latest, p = hist && hist.previous;
+  const f = benchNow.failed, d = benchNow.done, l = hist && hist.latest, p = hist && hist.previous;
   const box = $('#benchnow');
-  box.hidden = !(S.running || bn.note || bn.fps || f || d || l);
+  box.hidden = !(S.running || benchNow.note || benchNow.fps || f || d || l);
   fill(box, S.running && el('p', { class: 'gold' }, run && run.status || 'The game is running.'),
-    bn.note && el('p', { class: 'muted' }, bn.note),
-    bn.fps && !d && el('p', {}, 'Now: ', el('b', {}, bn.fps), ' fps'),
+    benchNow.note && el('p', { class: 'muted' }, benchNow.note),
+    benchNow.fps && !d && el('p', {}, 'Now: ', el('b', {}, benchNow.fps), ' fps'),
     d && el('p', {}, el('b', {}, `Average ${d.avg} fps`), ` · low ${d.low} · worst ${d.worst} · ${d.windows} windows`),
     f && [el('p', { class: 'error' }, f.text),
-      f.offer === 'prepare' && btn('Prepare the shaders', () => { bn = {}; bench(); cmd('play', { game: f.game, prepare: true, collection: false, bench: false }); }),
+      f.offer === 'prepare' && btn('Prepare the shaders', () => { benchNow = {}; bench(); cmd('play', { game: f.game, prepare: true, collection: false, bench: false }); }),
       f.offer === 'quick' && btn('Run the quick check instead', () => benchRun(true))],
     l && el('p', {}, el('b', {}, `Result: ${l.avg} fps average`), ` · 1% low ${l.low1} · worst ${l.worst} ms`,
       p && el('span', { class: 'muted' }, ` (before: ${p.avg} fps, ${p.time})`)));
@@ -526,10 +526,10 @@ const on = {
   crashed: m => { crash = m.text; if (S) home(); },
   cont: m => { if (S) { S.cont = m.cont; home(); } },
   bench: m => {
-    if (m.note) bn = { note: m.note };
-    if (m.live) bn.fps = m.fps;
-    if (m.done) bn.done = m;
-    if (m.failed) bn.failed = m;
+    if (m.note) benchNow = { note: m.note };
+    if (m.live) benchNow.fps = m.fps;
+    if (m.done) benchNow.done = m;
+    if (m.failed) benchNow.failed = m;
     if (S) bench();
   },
   benchHistory: m => { hist = m; if (S) bench(); },
