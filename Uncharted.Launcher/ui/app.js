@@ -36,7 +36,7 @@ window.onerror = (msg, src, line) => send({ t: 'log', s: `page error: ${msg} (${
 // drawn again when the state changes under it.
 let schema = null, S = null, run = null, crash = null, upd = null, ctl = null, fsr4 = null;
 let ver = null, hist = null, benchNow = {}, musicAsked = false, capturing = null;
-const sv = { game: null, view: 'saves', saves: null, checkpoints: null, trophies: null };
+const savesPage = { game: null, view: 'saves', saves: null, checkpoints: null, trophies: null };
 let logLines = [];
 
 // -- pages --
@@ -319,24 +319,24 @@ addEventListener('contextmenu', e => { if (capturing) e.preventDefault(); });
 // -- Saves, checkpoints, trophies --
 
 function loadSaves() {
-  sv.game = sv.game || S && S.start || 'u1';
-  const game = sv.game;
-  if (sv.view === 'saves') cmd('saves', { game });
-  else if (sv.view === 'checkpoints') cmd('checkpoints', { game });
+  savesPage.game = savesPage.game || S && S.start || 'u1';
+  const game = savesPage.game;
+  if (savesPage.view === 'saves') cmd('saves', { game });
+  else if (savesPage.view === 'checkpoints') cmd('checkpoints', { game });
   else cmd('trophies', { game, force: false });
   saves();
 }
 
 function saves() {
   if (!S) return;
-  const game = sv.game;
-  fill('#savegames', S.games.map(g => btn(g.title, () => { sv.game = g.key; loadSaves(); }, { class: g.key === game ? 'on' : '' })));
+  const game = savesPage.game;
+  fill('#savegames', S.games.map(g => btn(g.title, () => { savesPage.game = g.key; loadSaves(); }, { class: g.key === game ? 'on' : '' })));
   fill('#saveviews', [['saves', 'Saves'], ['checkpoints', 'Checkpoints'], ['trophies', 'Trophies']].map(([v, label]) =>
-    btn(label, () => { sv.view = v; loadSaves(); }, { class: v === sv.view ? 'on' : '' })));
-  const m = sv[sv.view];
+    btn(label, () => { savesPage.view = v; loadSaves(); }, { class: v === savesPage.view ? 'on' : '' })));
+  const m = savesPage[savesPage.view];
   if (!m || m.game !== game) return fill('#savelist', el('p', { class: 'muted' }, 'Loading…'));
-  if (sv.view === 'saves') savesList(m);
-  else if (sv.view === 'checkpoints') checkpointList(m);
+  if (savesPage.view === 'saves') savesList(m);
+  else if (savesPage.view === 'checkpoints') checkpointList(m);
   else trophyList(m);
 }
 
@@ -535,9 +535,9 @@ const on = {
   benchHistory: m => { hist = m; if (S) bench(); },
   versions: m => { ver = m; versions(); },
   update: m => { upd = m; if (S) home(); if (ver) versions(); },
-  saves: m => { sv.saves = m; saves(); },
-  checkpoints: m => { sv.checkpoints = m; saves(); },
-  trophies: m => { sv.trophies = m; saves(); },
+  saves: m => { savesPage.saves = m; saves(); },
+  checkpoints: m => { savesPage.checkpoints = m; saves(); },
+  trophies: m => { savesPage.trophies = m; saves(); },
   artpicked: m => cropDialog(m.key, m.url, 'picked'),
   // WebKitGTK's media player does not load from the page's own scheme: the element gets a blob of it.
   music: m => { if (m.url) fetch(m.url).then(r => r.blob()).then(b => { $('#music').src = URL.createObjectURL(b); if (S) music(); }); },
