@@ -412,28 +412,28 @@ function bench() {
 // -- Versions --
 
 function versions() {
-  const v = ver, busy = v.updating || v.stuck;
+  const busy = ver.updating || ver.stuck;
   const n = $('#vnote');
-  n.hidden = !v.note;
-  n.className = 'box ' + (v.kind || '');
-  fill(n, v.note || '');
-  fill('#vbody', el('p', {}, 'Installed: ', el('b', {}, v.installed)),
+  n.hidden = !ver.note;
+  n.className = 'box ' + (ver.kind || '');
+  fill(n, ver.note || '');
+  fill('#vbody', el('p', {}, 'Installed: ', el('b', {}, ver.installed)),
     upd && el('div', { class: 'box gold' }, `Version ${upd.version} is available. `,
       upd.progress != null ? `Downloading… ${upd.progress}%` : btn('Install', () => cmd('update.install'), { class: 'main' })),
     el('div', { class: 'row' }, btn('Check for updates', () => cmd('update.check', { manual: true })),
-      btn('Repair', () => cmd('versions.repair'), { disabled: v.updating }),
+      btn('Repair', () => cmd('versions.repair'), { disabled: ver.updating }),
       el('label', {}, el('input', { type: 'checkbox', checked: !!(S && S.settings.show_test_builds),
         onchange: e => set('show_test_builds', e.target.checked) }), ' Show test builds')),
     el('h2', {}, 'Releases'),
     // The message with the loaded list still says loading, so a list wins over that flag.
-    v.list.length ? v.list.map(r => el('div', { class: 'item' }, el('span', { class: 'grow' }, r.name, r.test && tag('test')),
+    ver.list.length ? ver.list.map(r => el('div', { class: 'item' }, el('span', { class: 'grow' }, r.name, r.test && tag('test')),
         r.installed ? tag('installed') : btn('Change to this', () => cmd('versions.change', { name: r.name }), { disabled: busy })))
-      : el('p', { class: 'muted' }, v.loading ? 'Loading the list…' : 'No list of releases.'),
+      : el('p', { class: 'muted' }, ver.loading ? 'Loading the list…' : 'No list of releases.'),
     el('h2', {}, 'Kept versions'),
-    v.kept.length ? v.kept.map(k => el('div', { class: 'item' }, el('span', { class: 'grow' }, k.version),
+    ver.kept.length ? ver.kept.map(k => el('div', { class: 'item' }, el('span', { class: 'grow' }, k.version),
       btn('Go back to this', () => cmd('versions.back', { path: k.path }), { disabled: busy })))
       : el('p', { class: 'muted' }, 'None kept.'),
-    v.removable && btn(`Remove backups (${v.mb} MB)`, () => cmd('versions.remove', {}), { disabled: v.updating }));
+    ver.removable && btn(`Remove backups (${ver.mb} MB)`, () => cmd('versions.remove', {}), { disabled: ver.updating }));
 }
 
 // -- Log --
